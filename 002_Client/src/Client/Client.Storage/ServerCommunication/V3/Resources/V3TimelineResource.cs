@@ -1,0 +1,37 @@
+namespace ManicTime.Client.ServerCommunication.V3.Resources
+{
+    public class V3TimelineResource
+    {
+        public string TimelineKey { get; set; }
+
+        public string PublishKey { get; set; }
+
+        public string Name { get; set; }
+
+        public V3UserResource Owner { get; set; }
+
+        public V3TimelineSchemaResource Schema { get; set; }
+
+        public V3SystemEnvironment HomeEnvironment { get; set; }
+
+        public string DeviceDisplayName { get; set; }
+
+        public V3TimelineUpdateResource LastUpdate { get; set; }
+
+        public string LastChangeId { get; set; }
+
+        public string LastGarbageCollectedChangeId { get; set; }
+
+        public string UpdateProtocol { get; set; }
+
+        public string UpdateState { get; set; }
+
+        public string Timestamp { get; set; }
+
+        public bool? Republish { get; set; }
+
+        public V3ChangeResource[] Changes { get; set; }
+
+        public V3Link[] Links { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace ManicTime.Client.ServerCommunication.V3.Resources
+{
+    public class V3UserResource
+    {
+        public string Username { get; set; }
+
+        public string DisplayName { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+using System.Threading;
+using System.Threading.Tasks;
+using Shared.Storage.Timelines.ChangeLogs;
+
+namespace ManicTime.Client
+{
+    public interface ILocalTimelineSynchronizationDatabase : ITimelineSynchronizationDatabase
+    {
+        void Initialize(string timelineKey);
+        Task<Change[]> PrepareAndGetPrivateChangesAsync(Storage.RandomSequence expectedLastChangeId, int maxChangeCount, CancellationToken cancellationToken);
+        Task<TimelineSynchronizationState> AddPublicChangesAsync(Storage.RandomSequence expectedLastChangeId, Change[] changes, CancellationToken cancellationToken);
+    }
+}

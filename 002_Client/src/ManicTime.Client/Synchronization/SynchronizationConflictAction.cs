@@ -1,0 +1,8 @@
+namespace ManicTime.Client
+{
+    public enum SynchronizationConflictAction
+    {
+        Republish,
+        Merge,
+    }
+}

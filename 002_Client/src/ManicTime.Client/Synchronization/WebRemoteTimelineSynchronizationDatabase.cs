@@ -1,0 +1,139 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using ManicTime.Client.ServerCommunication;
+using ManicTime.Storage;
+using Shared.Storage.Timelines.ChangeLogs.Schema;
+
+namespace ManicTime.Client.Synchronization
+{
+    public class WebRemoteTimelineSynchronizationDatabase : IRemoteTimelineSynchronizationDatabase
+    {
+        private readonly ServerHttpClientFactoryV3 _serverHttpClientFactory;
+        private string _serverUrl;
+        private ICredentials _credentials;
+
+        public WebRemoteTimelineSynchronizationDatabase(ServerHttpClientFactoryV3 serverHttpClientFactory)
+        {
+            _serverHttpClientFactory = serverHttpClientFactory;
+        }
+
+        public string TimelineKey { get; private set; }
+
+        public void Initialize(string timelineKey, string serverUrl, ICredentials credentials)
+        {
+            if (serverUrl == null)
+            {
+                throw new ArgumentNullException("serverUrl");
+            }
+            if (string.IsNullOrEmpty(timelineKey))
+            {
+                throw new ArgumentException("Invalid timeline key.");
+            }
+            if (TimelineKey != null)
+            {
+                throw new InvalidOperationException("Already initialized");
+            }
+            TimelineKey = timelineKey;
+            _serverUrl = serverUrl;
+            _credentials = credentials;
+        }
+
+        public async Task<TimelineSynchronizationState> PublishTimelineAsync(string name, ChangeLogSchemaType schemaType, bool republish, CancellationToken cancellationToken)
+        {
+            var serverHttpClient = _serverHttpClientFactory.CreateClient(_serverUrl, _credentials);
+
+            ServerHttpResponse<ServerCommunication.V3.Resources.V3TimelineResource> response = await serverHttpClient.PublishTimeline(
+                TimelineKey,
+                name,
+                new ServerCommunication.V3.Resources.V3TimelineSchemaResource(schemaType),
+                republish,
+                cancellationToken)
+                                                                                                                      .ConfigureAwait(false);
+            response.EnsureSuccessCode();
+            ServerCommunication.V3.Resources.V3TimelineResource result = response.EnsureHasContent();
+
+            return CreateTimelineSynchronizationState(result);
+        }
+
+        public async Task<TimelineSynchronizationState> GetTimelineStateAsync(CancellationToken cancellationToken)
+        {
+            ServerHttpClientSender serverHttpClient = _serverHttpClientFactory.CreateClient(_serverUrl, _credentials);
+
+            ServerHttpResponse<ServerCommunication.V3.Resources.V3TimelineResource> response = await serverHttpClient.GetTimelineAsync(
+                TimelineKey,
+                cancellationToken)
+                                                                                                                      .ConfigureAwait(false);
+            response.EnsureSuccessCode();
+            ServerCommunication.V3.Resources.V3TimelineResource result = response.EnsureHasContent();
+
+            return CreateTimelineSynchronizationState(result);
+        }
+
+        public async Task<TimelineSynchroniationChanges> GetNewPublicChangesAsync(RandomSequence afterChangeId, int maxChangeCount, CancellationToken cancellationToken)
+        {
+            var serverHttpClient = _serverHttpClientFactory.CreateClient(_serverUrl, _credentials);
+
+            ServerHttpResponse<ServerCommunication.V3.Resources.V3TimelineResource> response = await serverHttpClient.GetChangesAsync(
+                TimelineKey,
+                afterChangeId != null ? afterChangeId.ToString() : null,
+                maxChangeCount,
+                cancellationToken)
+                                                                                                                      .ConfigureAwait(false);
+            response.EnsureSuccessCode();
+            ServerCommunication.V3.Resources.V3TimelineResource result = response.EnsureHasContent();
+
+            return new TimelineSynchroniationChanges(
+                result.Changes.Select((c) => c.CreateChange()).ToArray(),
+                result.Changes.Length > 0 ? RandomSequence.Parse(result.Changes[result.Changes.Length - 1].Revision) : null,
+                result.Changes.Length > 0 ? RandomSequence.Parse(result.Changes[0].Revision) : null,
+                ChangeLogSchema.ParseFromKeys(result.Schema.Entities, result.Schema.Fields, result.Schema.Values));
+        }
+
+        public async Task<TimelineSynchronizationState> AddPublicChangesAsync(ChangeLogSchemaType schemaType, RandomSequence expectedLastChangeId, Shared.Storage.Timelines.ChangeLogs.Change[] changes, string publicChangeLogLockKey, CancellationToken cancellationToken)
+        {
+            var serverHttpClient = _serverHttpClientFactory.CreateClient(_serverUrl, _credentials);
+            
+            var changesRequest = new ServerCommunication.V3.Resources.V3ChangesPostRequestResource
+            {
+                PublicChangeLogLockKey = publicChangeLogLockKey,
+                Schema = new ServerCommunication.V3.Resources.V3TimelineSchemaResource(schemaType),
+                LastChangeRevision = expectedLastChangeId != null ? expectedLastChangeId.ToString() : null,
+                Changes = changes.Select(ServerCommunication.V3.Resources.V3ChangeResource.Create).ToArray()
+            };
+
+            ServerHttpResponse<ServerCommunication.V3.Resources.V3TimelineResource> response = await serverHttpClient.SendChangesAsync(TimelineKey, changesRequest, cancellationToken).ConfigureAwait(false);
+            response.EnsureSuccessCode();
+
+            ServerCommunication.V3.Resources.V3TimelineResource result = response.EnsureHasContent();
+
+            return new TimelineSynchronizationState(
+                result.Name,
+                result.Schema.CreateSchemaType(),
+                RandomSequence.Parse(result.LastChangeId),
+                false,
+                RandomSequence.Parse(result.LastGarbageCollectedChangeId), 
+                changes.Length > 0);
+        }
+
+        public Task UnlockPublicIfLockedAsync(string lockKey, CancellationToken cancellationToken)
+        {
+            throw new NotSupportedException();
+        }
+
+        private void AssertInitialized()
+        {
+            if (TimelineKey == null)
+            {
+                throw new InvalidOperationException("Not initialized.");
+            }
+        }
+
+        private static TimelineSynchronizationState CreateTimelineSynchronizationState(ServerCommunication.V3.Resources.V3TimelineResource timeline)
+        {
+            return new TimelineSynchronizationState(timeline.Name, timeline.Schema.CreateSchemaType(), RandomSequence.Parse(timeline.LastChangeId), false, RandomSequence.Parse(timeline.LastGarbageCollectedChangeId), true);
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting.LocalStoreLogging
+{
+    public class FlushEnded
+    {
+        public FlushEnded()
+        {
+        }
+    }
+}

@@ -1,0 +1,84 @@
+using System.Linq;
+using System.Text;
+using Shared.Storage.DocumentDb;
+using Shared.Storage.DocumentDb.Sql;
+
+namespace Shared.Storage.SQLite.DocumentDb
+{
+    public class SQLiteDocumentDatabaseProvider : ISqlDocumentDatabaseProvider
+    {
+        public string QuerySql(DocumentQuery query)
+        {
+            return "select Id, Key, IndexValue, Owner, UpdatedUtcTime, Timestamp, Content from Document where " +
+                   CreateSqlWhere(query);
+        }
+
+        public string QueryMetadataSql(DocumentQuery query)
+        {
+            return "select Id, Key, IndexValue, Owner, UpdatedUtcTime, Timestamp from Document where " +
+                   CreateSqlWhere(query);
+        }
+
+        public string CountSql(DocumentQuery query)
+        {
+            return "select count(1) from Document where " +
+                   CreateSqlWhere(query);
+        }
+
+        public string CreateDocumentSql()
+        {
+            return
+                "insert into Document (Id, Key, IndexValue, Owner, Timestamp, Content, DocumentType, UpdatedUtcTime) values (@Id, @Key, @IndexValue, @Owner, @Timestamp, @Content, @DocumentType, @UpdatedUtcTime)";
+        }
+
+        public string UpdateDocumentSql(bool key, bool timestamp)
+        {
+            return $"update Document set {(key ? "Key = @Key, " : string.Empty)}IndexValue = @IndexValue, Owner = @Owner, Timestamp = @NewTimestamp, " +
+                   "Content = @Content, UpdatedUtcTime = @UpdatedUtcTime " +
+                   $"where Id = @Id and DocumentType = @DocumentType {(timestamp ? "and Timestamp = @Timestamp" : string.Empty)} ";
+        }
+
+        public string UpdateTimestampSql(bool timestamp)
+        {
+            return "update Document set Timestamp = @NewTimestamp, UpdatedUtcTime = @UpdatedUtcTime " +
+                   $"where Id = @Id and DocumentType = @DocumentType {(timestamp ? "and Timestamp = @Timestamp" : string.Empty)} ";
+        }
+
+        public string DeleteDocumentSql(DocumentQuery query)
+        {
+            return "delete from Document where " + CreateSqlWhere(query);
+        }
+
+        private string CreateSqlWhere(DocumentQuery query)
+        {
+            StringBuilder sqlWhere = new StringBuilder();
+            sqlWhere.Append("DocumentType = @DocumentType");
+            if (query.Ids != null)
+            {
+                sqlWhere.Append($" and Id in ({string.Join(",", query.Ids.Select((k, i) => $"@Id{i + 1}"))})");
+            }
+
+            if (query.Keys != null)
+            {
+                sqlWhere.Append($" and [Key] in ({string.Join(",", query.Keys.Select((k, i) => $"@Key{i + 1}"))})");
+            }
+
+            if (query.Indexes != null)
+            {
+                sqlWhere.Append(
+                    $" and IndexValue in ({string.Join(",", query.Indexes.Select((k, i) => $"@IndexValue{i + 1}"))})");
+            }
+
+            if (query.Owners != null)
+            {
+                sqlWhere.Append($" and Owner in ({string.Join(",", query.Owners.Select((k, i) => $"@Owner{i + 1}"))})");
+            }
+
+            if (query.Timestamp != null)
+            {
+                sqlWhere.Append(" and Timestamp = @Timestamp");
+            }
+            return sqlWhere.ToString();
+        }
+    }
+}
