@@ -10,6 +10,7 @@ using Shared.Storage.SQLite.DatabaseInitialization;
 using Shared.Storage.SQLite.DocumentDb;
 using Shared.Storage.SQLite.Sequences;
 using Shared.Storage.SQLite.Timelines;
+using Shared.Storage.SQLite.Timelines.ChangeLogs;
 using Shared.Storage.Timelines;
 
 namespace Shared.Storage.SQLite
@@ -41,7 +42,7 @@ namespace Shared.Storage.SQLite
 				c.Resolve<ISqlTimelineDatabaseProvider>().ConnectionString));
 
 			builder.RegisterDatabaseUpdater(c => c.Resolve<SQLiteTimelineDatabaseProvider>().ConnectionString, "Timeline",
-				new SqlScriptDatabaseVersionUpdater(new Version(1, 0, 0, 0), null));
+				new SqlScriptDatabaseVersionUpdater(new Version(1, 0, 0, 0), ChangeLogDbScripts.CreateChangeLogTable));
 
 		}
 

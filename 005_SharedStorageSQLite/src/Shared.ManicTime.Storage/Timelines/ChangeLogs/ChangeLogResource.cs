@@ -53,6 +53,12 @@ namespace Shared.Storage.SQLite.Timelines.ChangeLogs {
             }
         }
         
+        public static string CreateChangeLogTable {
+            get {
+                return ResourceManager.GetString("CreateChangeLogTable", resourceCulture);
+            }
+        }
+        
         public static string CreateChangeLogContentTable {
             get {
                 return ResourceManager.GetString("CreateChangeLogContentTable", resourceCulture);

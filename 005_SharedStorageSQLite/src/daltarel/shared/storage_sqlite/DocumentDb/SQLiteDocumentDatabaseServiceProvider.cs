@@ -2,7 +2,6 @@ using Autofac;
 using Shared.Storage.Databases;
 using Shared.Storage.DocumentDb;
 using Shared.Storage.DocumentDb.Sql;
-using Shared.Storage.Reporting;
 using Shared.Storage.SQLite.DocumentDb;
 using Shared.Storage.SQLite.Sequences;
 

@@ -29,7 +29,7 @@ namespace Shared.Storage.SQLite.Reporting.ActivityReport
                                                                 new SqlReportingDatabase(
                                                                     new SqlDocumentDatabase(
                                                                         c.Resolve<SQLiteDocumentDatabaseProvider>(),
-                                                                        c.Resolve<SQLiteSequence>())), _entityReportCache.Value)).As<IActivityReportDatabase>();
+                                                                        c.Resolve<SQLiteSequence>()), _entityReportCache.Value))).As<IActivityReportDatabase>();
             builder.RegisterType<SQLiteActivityReportDatabaseProvider>().AsSelf().As<ISqlActivityReportDatabaseProvider>().SingleInstance();
             builder.RegisterDatabaseUpdater(c => c.Resolve<ISqlActivityReportDatabaseProvider>().ConnectionString, "ActivityReport", new SqlScriptDatabaseVersionUpdater(new Version(1, 0, 0, 0), (EntityReportDbScripts.V1_0_0_0 + ActivityReportDbScripts.V1_0_0_0).Replace("{tablePrefix}", SQLiteActivityReportDatabaseProvider.TablePrefix)));
         }

@@ -1,0 +1,77 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Autofac;
+using Oblatix.ManicTime.Common;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Logging;
+using Shared.Storage.DatabaseInitialization.Sql;
+using Shared.Storage.Databases;
+using Shared.Storage.SQLite.Mac;
+
+namespace ManicTimeTracker.Mac
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length != 1)
+            {
+                Console.Error.WriteLine("Usage: ManicTime <data folder>");
+                return 1;
+            }
+
+            using (Start(args[0]))
+            {
+                WaitForStop();
+            }
+            ApplicationLog.WriteInfo("Stopped.");
+            return 0;
+        }
+
+        public static IContainer Start(string dataDir)
+        {
+            dataDir = Path.GetFullPath(dataDir);
+            Directory.CreateDirectory(dataDir);
+
+            var builder = new ContainerBuilder();
+            builder.RegisterInstance(new GlobalAppSettings(dataDir)).AsSelf().As<IGlobalAppSettingsSnapshot>();
+            builder.RegisterInstance(new TempFileHandler(Path.Combine(dataDir, "Temp")));
+            builder.RegisterModule<SQLiteMacStorageModule>();
+            foreach (var type in typeof(Program).Assembly.GetTypes()
+                .Where(t => t.GetCustomAttribute<DatabaseServiceProviderAttribute>()?.Provider == "SQLite"))
+            {
+                ((IDatabaseServiceProvider)Activator.CreateInstance(type)).RegisterServices(builder);
+            }
+            var container = builder.Build();
+
+            foreach (var updater in container.Resolve<SqlDatabaseUpdater[]>())
+            {
+                updater.Update();
+            }
+
+            ApplicationLog.WriteInfo($"Started on {dataDir}.");
+            return container;
+        }
+
+        private static void WaitForStop()
+        {
+            var stop = new ManualResetEventSlim();
+            Console.CancelKeyPress += (sender, e) =>
+            {
+                e.Cancel = true;
+                stop.Set();
+            };
+            new Thread(() =>
+            {
+                while (Console.In.ReadLine() != null)
+                {
+                }
+                stop.Set();
+            }) { IsBackground = true }.Start();
+            stop.Wait();
+        }
+    }
+}

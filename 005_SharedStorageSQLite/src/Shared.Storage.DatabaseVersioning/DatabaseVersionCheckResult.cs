@@ -1,0 +1,8 @@
+namespace Shared.Storage.DatabaseVersioning
+{
+    public enum DatabaseVersionCheckResult
+    {
+        UpToDate,
+        UpgradeRequired
+    }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Storage.Databases.Sql.Timelines.Indexes
+{
+    public interface ISqlChangeLogEntityKeyIndexDatabaseProvider
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shared.Storage.Databases.Sql.Timelines
+{
+    public interface ISqlTimelineDatabaseProvider
+    {
+        string ConnectionString { get; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Storage.Databases
+{
+    public interface ICacheThings
+    {
+    }
+}

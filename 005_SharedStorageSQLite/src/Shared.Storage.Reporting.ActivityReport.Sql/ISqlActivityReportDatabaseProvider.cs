@@ -1,0 +1,7 @@
+namespace Shared.Storage.Reporting.ActivityReport.Sql
+{
+    public interface ISqlActivityReportDatabaseProvider
+    {
+        string ConnectionString { get; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Storage.Reporting.ActivityReport
+{
+    public interface IActivityReportDatabase
+    {
+    }
+}

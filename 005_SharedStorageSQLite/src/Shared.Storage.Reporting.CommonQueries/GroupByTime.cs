@@ -1,0 +1,10 @@
+namespace Shared.Storage.Reporting.CommonQueries
+{
+    public enum GroupByTime
+    {
+        Day,
+        Week,
+        Month,
+        Year
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shared.Storage.Reporting.GroupReport.Sql
+{
+    public interface ISqlGroupReportDatabaseProvider
+    {
+        string ConnectionString { get; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Storage.Reporting.GroupReport
+{
+    public class GroupReportCommonGroupList
+    {
+    }
+}

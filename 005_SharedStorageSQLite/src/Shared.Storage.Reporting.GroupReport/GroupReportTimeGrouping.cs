@@ -1,0 +1,9 @@
+namespace Shared.Storage.Reporting.GroupReport
+{
+    public enum GroupReportTimeGrouping
+    {
+        Hour,
+        Day,
+        Month
+    }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Storage.Reporting.Sql
+{
+    public class SqlEntityReportCache
+    {
+    }
+}

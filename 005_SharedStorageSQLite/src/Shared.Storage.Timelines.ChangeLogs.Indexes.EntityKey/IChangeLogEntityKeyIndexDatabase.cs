@@ -1,0 +1,6 @@
+namespace Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey
+{
+    public interface IChangeLogEntityKeyIndexDatabase
+    {
+    }
+}

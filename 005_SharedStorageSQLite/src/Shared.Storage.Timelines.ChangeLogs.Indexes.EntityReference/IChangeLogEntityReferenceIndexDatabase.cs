@@ -1,0 +1,6 @@
+namespace Shared.Storage.Timelines.ChangeLogs.Indexes.EntityReference
+{
+    public interface IChangeLogEntityReferenceIndexDatabase
+    {
+    }
+}

@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using Autofac;
+using ManicTimeTracker.Mac;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ManicTimeTests
+{
+    public sealed class DataFolder : IDisposable
+    {
+        public DataFolder(string settings = null)
+        {
+            Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ManicTimeTests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path);
+            if (settings != null)
+            {
+                File.WriteAllText(System.IO.Path.Combine(Path, "settings.json"), settings);
+            }
+            Container = Program.Start(Path);
+        }
+
+        public string Path { get; }
+
+        public IContainer Container { get; private set; }
+
+        public string CorePath => System.IO.Path.Combine(Path, "ManicTimeCore.db");
+
+        public string ReportsPath => System.IO.Path.Combine(Path, "ManicTimeReports.db");
+
+        public void Restart()
+        {
+            Container.Dispose();
+            Container = Program.Start(Path);
+        }
+
+        public void Dispose()
+        {
+            Container.Dispose();
+            Directory.Delete(Path, true);
+        }
+    }
+}
