@@ -2,5 +2,8 @@ namespace Shared.Storage.Databases.Sql.Timelines.Indexes
 {
     public interface ISqlChangeLogIndexDatabaseProvider
     {
+        string ConnectionString { get; }
+
+        string GetChangeLogIndexTableName(string changeLogKey, string indexName);
     }
 }

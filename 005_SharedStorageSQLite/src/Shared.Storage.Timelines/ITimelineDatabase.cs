@@ -1,6 +1,18 @@
+using System.Threading;
+using System.Threading.Tasks;
+using ManicTime.Storage;
+using Shared.Storage.Timelines.ChangeLogs;
+
 namespace Shared.Storage.Timelines
 {
     public interface ITimelineDatabase
     {
+        Task CreateTimelineAsync(Timeline timeline, CancellationToken cancellationToken);
+
+        Task<Timeline> AddChangesAsync(Timeline timeline, ChangeLog changeLog, Change[] changes, CancellationToken cancellationToken);
+
+        Task<Change[]> GetChangesAsync(ChangeLog changeLog, RandomSequence afterChangeId, int maxChangeCount, CancellationToken cancellationToken);
+
+        Task<Change[]> GetChangesAsync(ChangeLog changeLog, RandomSequence[] changeIds, CancellationToken cancellationToken);
     }
 }

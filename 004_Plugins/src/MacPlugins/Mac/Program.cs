@@ -10,6 +10,8 @@ using Oblatix.ManicTime.Shared.Logging;
 using Shared.Storage.DatabaseInitialization.Sql;
 using Shared.Storage.Databases;
 using Shared.Storage.SQLite.Mac;
+using Shared.Storage.Timelines;
+using Shared.Storage.Timelines.Caching;
 
 namespace ManicTimeTracker.Mac
 {
@@ -40,6 +42,8 @@ namespace ManicTimeTracker.Mac
             builder.RegisterInstance(new GlobalAppSettings(dataDir)).AsSelf().As<IGlobalAppSettingsSnapshot>();
             builder.RegisterInstance(new TempFileHandler(Path.Combine(dataDir, "Temp")));
             builder.RegisterModule<SQLiteMacStorageModule>();
+            builder.RegisterType<TimelineService>().As<ITimelineService>().As<ITimelineCache>().SingleInstance();
+            builder.RegisterType<TimelineLockService>().SingleInstance();
             foreach (var type in typeof(Program).Assembly.GetTypes()
                 .Where(t => t.GetCustomAttribute<DatabaseServiceProviderAttribute>()?.Provider == "SQLite"))
             {

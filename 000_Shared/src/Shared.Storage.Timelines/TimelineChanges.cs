@@ -1,0 +1,17 @@
+using Shared.Storage.Timelines.ChangeLogs;
+
+namespace Shared.Storage.Timelines
+{
+    public class TimelineChanges
+    {
+        public TimelineChanges(Timeline timeline, Change[] changes)
+        {
+            Timeline = timeline;
+            Changes = changes;
+        }
+
+        public Timeline Timeline { get; }
+
+        public Change[] Changes { get; }
+    }
+}

@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using ManicTime.Storage;
+using Shared.Storage.DocumentDb;
+using Shared.Storage.Timelines.Caching;
+using Shared.Storage.Timelines.ChangeLogs;
+using Shared.Storage.Timelines.ChangeLogs.Indexes;
+using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
+using Shared.Storage.Timelines.Diagnostics;
+
+namespace Shared.Storage.Timelines
+{
+    public class TimelineService : ITimelineService, ITimelineCache
+    {
+        private readonly ITimelineDatabase _timelineDatabase;
+        private readonly TimelineDocumentDatabase _timelineDocumentDatabase;
+        private readonly IChangeLogIndexDatabase _indexDatabase;
+        private readonly IChangeLogEntityKeyIndexDatabase _entityKeyIndexDatabase;
+
+        public TimelineService(ITimelineDatabase timelineDatabase, TimelineDocumentDatabase timelineDocumentDatabase,
+            IChangeLogIndexDatabase indexDatabase, IChangeLogEntityKeyIndexDatabase entityKeyIndexDatabase)
+        {
+            _timelineDatabase = timelineDatabase;
+            _timelineDocumentDatabase = timelineDocumentDatabase;
+            _indexDatabase = indexDatabase;
+            _entityKeyIndexDatabase = entityKeyIndexDatabase;
+        }
+
+        public async Task<string> CreateTimelineAsync(CreateTimeline timeline, CancellationToken cancellationToken)
+        {
+            var newTimeline = new Timeline
+            {
+                TimelineKey = timeline.Key ?? Guid.NewGuid().ToString(),
+                Name = timeline.Name,
+                SchemaName = timeline.Type.Name,
+                PublicChangeLog = new ChangeLog { Key = Guid.NewGuid().ToString("N") }
+            };
+
+            using (var transaction = await _indexDatabase.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
+            {
+                _entityKeyIndexDatabase.CreateIndex(transaction, newTimeline.TimelineKey);
+                transaction.Commit();
+            }
+            await _timelineDatabase.CreateTimelineAsync(newTimeline, cancellationToken).ConfigureAwait(false);
+
+            return newTimeline.TimelineKey;
+        }
+
+        public async Task<Timeline> GetTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+        {
+            var timelines = await _timelineDocumentDatabase
+                .GetTimelinesAsync(new DocumentQuery { Keys = new[] { timelineKey } }, cancellationToken)
+                .ConfigureAwait(false);
+            return timelines.SingleOrDefault();
+        }
+
+        public Task<Timeline[]> GetTimelinesAsync(CancellationToken cancellationToken)
+        {
+            return _timelineDocumentDatabase.GetTimelinesAsync(DocumentQuery.All, cancellationToken);
+        }
+
+        public Task<Timeline[]> GetAllLocalTimelinesAsync(CancellationToken cancellationToken)
+        {
+            return GetTimelinesAsync(cancellationToken);
+        }
+
+        public Task<Timeline[]> GetAllTimelinesAsync(CancellationToken cancellationToken)
+        {
+            return GetTimelinesAsync(cancellationToken);
+        }
+
+        public async Task<Timeline> AddChangesAsync(string timelineKey, RandomSequence expectedLastChangeId, IEnumerable<Change> changes,
+            SystemEnvironment environment, CancellationToken cancellationToken)
+        {
+            var timeline = await GetExistingTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            if (timeline.GetLastChangeId() != expectedLastChangeId)
+            {
+                throw new DBConcurrencyException(
+                    $"Timeline {timelineKey} last change is {timeline.GetLastChangeId()}, expected {expectedLastChangeId}.");
+            }
+
+            var newChanges = changes.ToArray();
+            timeline = await _timelineDatabase
+                .AddChangesAsync(timeline, timeline.PrivateChangeLog ?? timeline.PublicChangeLog, newChanges, cancellationToken)
+                .ConfigureAwait(false);
+
+            using (var transaction = await _indexDatabase.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
+            {
+                _entityKeyIndexDatabase.Update(transaction, timelineKey, timeline.Schema, newChanges);
+                transaction.Commit();
+            }
+            return timeline;
+        }
+
+        public async Task<TimelineChanges> GetChangesAsync(string timelineKey, RandomSequence[] changeIds, CancellationToken cancellationToken)
+        {
+            var timeline = await GetExistingTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            var changes = new List<Change>();
+            foreach (var changeLog in new[] { timeline.PublicChangeLog, timeline.PrivateChangeLog }.Where(c => c != null))
+            {
+                changes.AddRange(await _timelineDatabase.GetChangesAsync(changeLog, changeIds, cancellationToken).ConfigureAwait(false));
+            }
+            return new TimelineChanges(timeline, changes.ToArray());
+        }
+
+        public async Task<TimelineChanges> GetNewPublicChangesAsync(string timelineKey, RandomSequence afterChangeId, int maxChangeCount,
+            CancellationToken cancellationToken)
+        {
+            var timeline = await GetExistingTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            var changes = await _timelineDatabase
+                .GetChangesAsync(timeline.PublicChangeLog, afterChangeId, maxChangeCount, cancellationToken)
+                .ConfigureAwait(false);
+            return new TimelineChanges(timeline, changes);
+        }
+
+        public async Task<int?> GetEntityIdByEntityKeyAsync(string timelineKey, string entityType, string entityKey, CancellationToken cancellationToken)
+        {
+            using (var transaction = await _indexDatabase.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
+            {
+                return _entityKeyIndexDatabase.GetEntityId(transaction, timelineKey, entityType, entityKey);
+            }
+        }
+
+        private async Task<Timeline> GetExistingTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+        {
+            return await GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false)
+                ?? throw new TimelineNotFoundException(timelineKey);
+        }
+    }
+}
