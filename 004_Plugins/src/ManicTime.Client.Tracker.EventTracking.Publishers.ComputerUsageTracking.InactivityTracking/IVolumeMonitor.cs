@@ -1,0 +1,7 @@
+namespace ManicTime.Client.Tracker.EventTracking.Publishers.ComputerUsageTracking.InactivityTracking
+{
+    public interface IVolumeMonitor
+    {
+        double GetVolume();
+    }
+}
