@@ -31,13 +31,13 @@ namespace ManicTimeTests
 
         public void Restart()
         {
-            Container.Dispose();
+            Program.Stop(Container);
             Container = Program.Start(Path);
         }
 
         public void Dispose()
         {
-            Container.Dispose();
+            Program.Stop(Container);
             Directory.Delete(Path, true);
         }
     }

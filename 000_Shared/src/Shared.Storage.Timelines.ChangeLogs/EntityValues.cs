@@ -24,5 +24,15 @@ namespace Shared.Storage.Timelines.ChangeLogs
         {
             return Values.TryGetValue(key, out var value) ? value.ToObject<T>() : throw new KeyNotFoundException(key);
         }
+
+        public T GetValueOrDefault<T>(string key, T defaultValue = default(T))
+        {
+            return Values.TryGetValue(key, out var value) && value.Type != JTokenType.Null ? value.ToObject<T>() : defaultValue;
+        }
+
+        public ActivityTimeInterval GetActivityTimeInterval()
+        {
+            return GetValueOrDefault<ActivityTimeInterval>(ActivityTimeInterval.FieldName);
+        }
     }
 }

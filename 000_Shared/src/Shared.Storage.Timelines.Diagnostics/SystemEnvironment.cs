@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using Oblatix.ManicTime.Shared.DeviceInformation;
+using Oblatix.ManicTime.Shared.SystemInformation;
 
 namespace Shared.Storage.Timelines.Diagnostics
 {
@@ -10,7 +12,16 @@ namespace Shared.Storage.Timelines.Diagnostics
 
         public SystemEnvironment(TimeSpan utcOffset)
         {
-            _values["UtcOffset"] = utcOffset.ToString();
+            _values["utcOffset"] = utcOffset.ToString();
+        }
+
+        public static SystemEnvironment CreateCurrent(SystemInfo systemInfo, DeviceInfo deviceInfo)
+        {
+            var environment = new SystemEnvironment(deviceInfo.Timezone.GetUtcOffset(DateTimeOffset.Now));
+            environment._values["deviceName"] = deviceInfo.DeviceName;
+            environment._values["operatingSystem"] = systemInfo.OperatingSystem;
+            environment._values["applicationVersion"] = systemInfo.ApplicationVersion;
+            return environment;
         }
 
         public IEnumerator<KeyValuePair<string, string>> GetEnumerator()

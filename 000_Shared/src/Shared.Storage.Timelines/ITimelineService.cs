@@ -25,6 +25,16 @@ namespace Shared.Storage.Timelines
         Task<TimelineChanges> GetNewPublicChangesAsync(string timelineKey, RandomSequence afterChangeId, int maxChangeCount,
             CancellationToken cancellationToken);
 
+        Task<Timeline> UpdateTimelineAndPublicChangeLogAsync(string timelineKey, RandomSequence expectedLastChangeId, Change[] changes,
+            CancellationToken cancellationToken);
+
+        Task<TimelineChanges> PreparePrivateChangesAsync(string timelineKey, RandomSequence expectedLastChangeId, int maxChangeCount,
+            CancellationToken cancellationToken);
+
+        Task<bool> ChangeToMasterIfRequiredAsync(Timeline timeline, CancellationToken cancellationToken);
+
+        Task<bool> ChangeToReplicaIfRequiredAsync(Timeline timeline, ITimelineResetHandler resetHandler, CancellationToken cancellationToken);
+
         Task<int?> GetEntityIdByEntityKeyAsync(string timelineKey, string entityType, string entityKey, CancellationToken cancellationToken);
     }
 }

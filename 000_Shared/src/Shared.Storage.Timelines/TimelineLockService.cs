@@ -9,15 +9,27 @@ namespace Shared.Storage.Timelines
     public class TimelineLockService
     {
         private readonly ConcurrentDictionary<string, SemaphoreSlim> _updateLocks = new ConcurrentDictionary<string, SemaphoreSlim>();
+        private readonly ConcurrentDictionary<string, SemaphoreSlim> _accessLocks = new ConcurrentDictionary<string, SemaphoreSlim>();
 
-        public async Task<IDisposable> LockTimelineForUpdateAsync(string timelineKey, TimeSpan timeout, CancellationToken cancellationToken)
+        public Task<IDisposable> LockTimelineForUpdateAsync(string timelineKey, TimeSpan timeout, CancellationToken cancellationToken)
         {
-            var updateLock = _updateLocks.GetOrAdd(timelineKey, k => new SemaphoreSlim(1, 1));
-            if (!await updateLock.WaitAsync(timeout, cancellationToken).ConfigureAwait(false))
+            return LockAsync(_updateLocks, timelineKey, timeout, cancellationToken);
+        }
+
+        public async Task<TimelineLock> LockTimelineAsync(string timelineKey, LockType lockType, TimeSpan timeout, CancellationToken cancellationToken)
+        {
+            return new TimelineLock(await LockAsync(_accessLocks, timelineKey, timeout, cancellationToken).ConfigureAwait(false), lockType);
+        }
+
+        private static async Task<IDisposable> LockAsync(ConcurrentDictionary<string, SemaphoreSlim> locks, string timelineKey,
+            TimeSpan timeout, CancellationToken cancellationToken)
+        {
+            var timelineLock = locks.GetOrAdd(timelineKey, k => new SemaphoreSlim(1, 1));
+            if (!await timelineLock.WaitAsync(timeout, cancellationToken).ConfigureAwait(false))
             {
-                throw new TimeoutException($"Timeline {timelineKey} is locked for update.");
+                throw new TimeoutException($"Timeline {timelineKey} is locked.");
             }
-            return Disposable.Create(() => updateLock.Release());
+            return Disposable.Create(() => timelineLock.Release());
         }
     }
 }

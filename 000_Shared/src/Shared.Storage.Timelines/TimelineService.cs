@@ -77,23 +77,68 @@ namespace Shared.Storage.Timelines
             SystemEnvironment environment, CancellationToken cancellationToken)
         {
             var timeline = await GetExistingTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
-            if (timeline.GetLastChangeId() != expectedLastChangeId)
-            {
-                throw new DBConcurrencyException(
-                    $"Timeline {timelineKey} last change is {timeline.GetLastChangeId()}, expected {expectedLastChangeId}.");
-            }
+            AssertLastChangeId(timeline, timeline.GetLastChangeId(), expectedLastChangeId);
 
             var newChanges = changes.ToArray();
             timeline = await _timelineDatabase
                 .AddChangesAsync(timeline, timeline.PrivateChangeLog ?? timeline.PublicChangeLog, newChanges, cancellationToken)
                 .ConfigureAwait(false);
-
-            using (var transaction = await _indexDatabase.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
-            {
-                _entityKeyIndexDatabase.Update(transaction, timelineKey, timeline.Schema, newChanges);
-                transaction.Commit();
-            }
+            await UpdateEntityKeyIndexAsync(timeline, newChanges, cancellationToken).ConfigureAwait(false);
             return timeline;
+        }
+
+        public async Task<Timeline> UpdateTimelineAndPublicChangeLogAsync(string timelineKey, RandomSequence expectedLastChangeId, Change[] changes,
+            CancellationToken cancellationToken)
+        {
+            var timeline = await GetExistingTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            AssertLastChangeId(timeline, timeline.PublicChangeLog.CommitedRange?.To, expectedLastChangeId);
+
+            var privateChanges = await GetPrivateChangesAsync(timeline, cancellationToken).ConfigureAwait(false);
+            timeline = await _timelineDatabase
+                .UpdateChangesAsync(timeline, changes, privateChanges.Where(c => changes.All(p => p.ChangeId != c.ChangeId)).ToArray(), cancellationToken)
+                .ConfigureAwait(false);
+            await UpdateEntityKeyIndexAsync(timeline, changes, cancellationToken).ConfigureAwait(false);
+            return timeline;
+        }
+
+        public async Task<TimelineChanges> PreparePrivateChangesAsync(string timelineKey, RandomSequence expectedLastChangeId, int maxChangeCount,
+            CancellationToken cancellationToken)
+        {
+            var timeline = await GetExistingTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            AssertLastChangeId(timeline, timeline.PublicChangeLog.CommitedRange?.To, expectedLastChangeId);
+
+            var privateChanges = ChangeIdsAfter(await GetPrivateChangesAsync(timeline, cancellationToken).ConfigureAwait(false), expectedLastChangeId);
+            if (privateChanges.Length > 0)
+            {
+                timeline = await _timelineDatabase.UpdateChangesAsync(timeline, new Change[0], privateChanges, cancellationToken).ConfigureAwait(false);
+            }
+            return new TimelineChanges(timeline, privateChanges.Take(maxChangeCount).ToArray());
+        }
+
+        public async Task<bool> ChangeToMasterIfRequiredAsync(Timeline timeline, CancellationToken cancellationToken)
+        {
+            if (timeline.PrivateChangeLog == null)
+            {
+                return false;
+            }
+
+            var privateChanges = await GetPrivateChangesAsync(timeline, cancellationToken).ConfigureAwait(false);
+            await _timelineDatabase
+                .ChangeToMasterAsync(timeline, ChangeIdsAfter(privateChanges, timeline.PublicChangeLog.CommitedRange?.To), cancellationToken)
+                .ConfigureAwait(false);
+            return true;
+        }
+
+        public async Task<bool> ChangeToReplicaIfRequiredAsync(Timeline timeline, ITimelineResetHandler resetHandler, CancellationToken cancellationToken)
+        {
+            if (timeline.PrivateChangeLog != null)
+            {
+                return false;
+            }
+
+            var privateChangeLog = new ChangeLog { Key = Guid.NewGuid().ToString("N"), EntityId = timeline.PublicChangeLog.EntityId };
+            await _timelineDatabase.ChangeToReplicaAsync(timeline, privateChangeLog, cancellationToken).ConfigureAwait(false);
+            return true;
         }
 
         public async Task<TimelineChanges> GetChangesAsync(string timelineKey, RandomSequence[] changeIds, CancellationToken cancellationToken)
@@ -122,6 +167,39 @@ namespace Shared.Storage.Timelines
             using (var transaction = await _indexDatabase.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
             {
                 return _entityKeyIndexDatabase.GetEntityId(transaction, timelineKey, entityType, entityKey);
+            }
+        }
+
+        private static void AssertLastChangeId(Timeline timeline, RandomSequence lastChangeId, RandomSequence expectedLastChangeId)
+        {
+            if (lastChangeId != expectedLastChangeId)
+            {
+                throw new DBConcurrencyException(
+                    $"Timeline {timeline.TimelineKey} last change is {lastChangeId}, expected {expectedLastChangeId}.");
+            }
+        }
+
+        private static Change[] ChangeIdsAfter(IEnumerable<Change> changes, RandomSequence lastChangeId)
+        {
+            return changes
+                .Select(c => new Change(lastChangeId = lastChangeId?.Next() ?? RandomSequence.CreateNew(),
+                    c.ChangeType, c.EntityType, c.EntityId, c.OldValues, c.NewValues, c.Time))
+                .ToArray();
+        }
+
+        private async Task<Change[]> GetPrivateChangesAsync(Timeline timeline, CancellationToken cancellationToken)
+        {
+            return timeline.PrivateChangeLog == null
+                ? new Change[0]
+                : await _timelineDatabase.GetChangesAsync(timeline.PrivateChangeLog, null, int.MaxValue, cancellationToken).ConfigureAwait(false);
+        }
+
+        private async Task UpdateEntityKeyIndexAsync(Timeline timeline, Change[] changes, CancellationToken cancellationToken)
+        {
+            using (var transaction = await _indexDatabase.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
+            {
+                _entityKeyIndexDatabase.Update(transaction, timeline.TimelineKey, timeline.Schema, changes);
+                transaction.Commit();
             }
         }
 

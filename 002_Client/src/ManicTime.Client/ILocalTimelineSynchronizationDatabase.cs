@@ -7,7 +7,7 @@ namespace ManicTime.Client
     public interface ILocalTimelineSynchronizationDatabase : ITimelineSynchronizationDatabase
     {
         void Initialize(string timelineKey);
-        Task<Change[]> PrepareAndGetPrivateChangesAsync(Storage.RandomSequence expectedLastChangeId, int maxChangeCount, CancellationToken cancellationToken);
-        Task<TimelineSynchronizationState> AddPublicChangesAsync(Storage.RandomSequence expectedLastChangeId, Change[] changes, CancellationToken cancellationToken);
+        Task<Change[]> PrepareAndGetPrivateChangesAsync(ManicTime.Storage.RandomSequence expectedLastChangeId, int maxChangeCount, CancellationToken cancellationToken);
+        Task<TimelineSynchronizationState> AddPublicChangesAsync(ManicTime.Storage.RandomSequence expectedLastChangeId, Change[] changes, CancellationToken cancellationToken);
     }
 }

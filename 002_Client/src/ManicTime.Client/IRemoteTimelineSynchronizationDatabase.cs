@@ -10,7 +10,7 @@ namespace ManicTime.Client
     {
         void Initialize(string timelineKey, string serverUrl, ICredentials credentials);
         Task<TimelineSynchronizationState> PublishTimelineAsync(string name, ChangeLogSchemaType schemaType, bool republish, CancellationToken cancellationToken);
-        Task<TimelineSynchronizationState> AddPublicChangesAsync(ChangeLogSchemaType schemaType, Storage.RandomSequence expectedLastChangeId, Change[] changes, string publicChangeLogLockKey, CancellationToken cancellationToken);
+        Task<TimelineSynchronizationState> AddPublicChangesAsync(ChangeLogSchemaType schemaType, ManicTime.Storage.RandomSequence expectedLastChangeId, Change[] changes, string publicChangeLogLockKey, CancellationToken cancellationToken);
         Task UnlockPublicIfLockedAsync(string lockKey, CancellationToken cancellationToken);
     }
 }

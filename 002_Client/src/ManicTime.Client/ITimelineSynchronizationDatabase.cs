@@ -8,6 +8,6 @@ namespace ManicTime.Client
     {
         string TimelineKey { get; }
         Task<TimelineSynchronizationState> GetTimelineStateAsync(CancellationToken cancellationToken);
-        Task<TimelineSynchroniationChanges> GetNewPublicChangesAsync(Storage.RandomSequence afterChangeId, int maxChangeCount, CancellationToken cancellationToken);
+        Task<TimelineSynchroniationChanges> GetNewPublicChangesAsync(ManicTime.Storage.RandomSequence afterChangeId, int maxChangeCount, CancellationToken cancellationToken);
     }
 }

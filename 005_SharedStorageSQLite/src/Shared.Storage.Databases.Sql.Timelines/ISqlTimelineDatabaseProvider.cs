@@ -19,5 +19,15 @@ namespace Shared.Storage.Databases.Sql.Timelines
         string CreateChangeLogChangeTableSql(string changeLogKey);
 
         string CreateChangeLogContentTableSql(string changeLogKey);
+
+        string DeleteAllChangesSql(string changeLogKey);
+
+        string DeleteAllContentSql(string changeLogKey);
+
+        string DeleteTableSql(string tableName);
+
+        string GetChangeLogChangeTableName(string changeLogKey);
+
+        string GetChangeLogContentTableName(string changeLogKey);
     }
 }

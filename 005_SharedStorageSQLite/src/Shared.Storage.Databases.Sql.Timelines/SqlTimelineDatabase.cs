@@ -43,50 +43,61 @@ namespace Shared.Storage.Databases.Sql.Timelines
         {
             using (var transaction = await _database.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
             {
-                var changeLogKey = timeline.PublicChangeLog.Key;
-                transaction.ExecuteNonQuery(_provider.CreateChangeLogSql(),
-                    DbQueryParameter.Create("ChangeLogKey", changeLogKey),
-                    DbQueryParameter.Create("State", null),
-                    DbQueryParameter.Create("Timestamp", timeline.PublicChangeLog.Timestamp));
-                transaction.ExecuteNonQuery(_provider.CreateChangeLogChangeTableSql(changeLogKey));
-                transaction.ExecuteNonQuery(_provider.CreateChangeLogContentTableSql(changeLogKey));
+                CreateChangeLog(transaction, timeline.PublicChangeLog);
                 _documentDatabase.Create(transaction, TimelineDocumentDatabase.DocumentType,
                     new DocumentMetadata { Key = timeline.TimelineKey }, JsonConvert.SerializeObject(timeline));
                 transaction.Commit();
             }
         }
 
-        public async Task<Timeline> AddChangesAsync(Timeline timeline, ChangeLog changeLog, Change[] changes, CancellationToken cancellationToken)
+        public Task<Timeline> AddChangesAsync(Timeline timeline, ChangeLog changeLog, Change[] changes, CancellationToken cancellationToken)
         {
-            using (var transaction = await _database.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
+            return UpdateTimelineAsync(timeline, transaction => AppendChanges(transaction, timeline, changeLog, changes), cancellationToken);
+        }
+
+        public Task<Timeline> UpdateChangesAsync(Timeline timeline, Change[] publicChanges, Change[] privateChanges, CancellationToken cancellationToken)
+        {
+            return UpdateTimelineAsync(timeline, transaction =>
             {
-                var lastChangeId = changes.Last().ChangeId;
-                if (transaction.ExecuteNonQuery(_provider.UpdateChangeLogSql(),
-                        DbQueryParameter.Create("ChangeLogKey", changeLog.Key),
-                        DbQueryParameter.Create("State", lastChangeId.Format()),
-                        DbQueryParameter.Create("Timestamp", changeLog.Timestamp + 1),
-                        DbQueryParameter.Create("CurrentTimestamp", changeLog.Timestamp)) == 0)
+                if (publicChanges.Length > 0)
                 {
-                    throw new DBConcurrencyException($"Change log {changeLog.Key} of timeline {timeline.TimelineKey} was changed.");
+                    AppendChanges(transaction, timeline, timeline.PublicChangeLog, publicChanges);
                 }
+                if (timeline.PrivateChangeLog != null)
+                {
+                    ReplaceChanges(transaction, timeline, timeline.PrivateChangeLog, privateChanges);
+                }
+            }, cancellationToken);
+        }
 
-                var contentId = _sequence.GetNextValue(transaction, "ChangeLogContent", 1);
-                transaction.Insert(_provider.ContentTable(changeLog.Key),
-                    new[] { new object[] { contentId, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(changes, ContentSerializerSettings)) } });
-                transaction.ExecuteNonQuery(_provider.CreateChangeSql(changeLog.Key),
-                    DbQueryParameter.Create("LastSequence", lastChangeId.Sequence),
-                    DbQueryParameter.Create("ContentId", contentId));
+        public async Task<Timeline> ChangeToReplicaAsync(Timeline timeline, ChangeLog privateChangeLog, CancellationToken cancellationToken)
+        {
+            var publicChanges = await GetChangesAsync(timeline.PublicChangeLog, null, int.MaxValue, cancellationToken).ConfigureAwait(false);
+            return await UpdateTimelineAsync(timeline, transaction =>
+            {
+                CreateChangeLog(transaction, privateChangeLog);
+                timeline.PrivateChangeLog = privateChangeLog;
+                if (publicChanges.Length > 0)
+                {
+                    AppendChanges(transaction, timeline, privateChangeLog, publicChanges);
+                }
+                ReplaceChanges(transaction, timeline, timeline.PublicChangeLog, new Change[0]);
+            }, cancellationToken).ConfigureAwait(false);
+        }
 
-                changeLog.Timestamp++;
-                changeLog.CommitedRange = new ChangeIdRange(changeLog.CommitedRange?.From ?? changes.First().ChangeId, lastChangeId);
-                changeLog.EntityId = Math.Max(changeLog.EntityId, changes.Max(c => c.EntityId));
-                var metadata = _documentDatabase.Query(transaction, TimelineDocumentDatabase.DocumentType,
-                    new DocumentQuery { Keys = new[] { timeline.TimelineKey } }).Single().Metadata;
-                _documentDatabase.Update(transaction, TimelineDocumentDatabase.DocumentType, metadata, null, JsonConvert.SerializeObject(timeline));
-
-                transaction.Commit();
-                return timeline;
-            }
+        public Task<Timeline> ChangeToMasterAsync(Timeline timeline, Change[] privateChanges, CancellationToken cancellationToken)
+        {
+            return UpdateTimelineAsync(timeline, transaction =>
+            {
+                if (privateChanges.Length > 0)
+                {
+                    AppendChanges(transaction, timeline, timeline.PublicChangeLog, privateChanges);
+                }
+                UpdateChangeLog(transaction, timeline, timeline.PrivateChangeLog, null);
+                transaction.ExecuteNonQuery(_provider.DeleteTableSql(_provider.GetChangeLogChangeTableName(timeline.PrivateChangeLog.Key)));
+                transaction.ExecuteNonQuery(_provider.DeleteTableSql(_provider.GetChangeLogContentTableName(timeline.PrivateChangeLog.Key)));
+                timeline.PrivateChangeLog = null;
+            }, cancellationToken);
         }
 
         public async Task<Change[]> GetChangesAsync(ChangeLog changeLog, RandomSequence afterChangeId, int maxChangeCount, CancellationToken cancellationToken)
@@ -116,6 +127,73 @@ namespace Shared.Storage.Databases.Sql.Timelines
                         .SelectMany(contentId => GetContent(connection, changeLog.Key, contentId))
                         .Where(c => c.ChangeId == id))
                     .ToArray();
+            }
+        }
+
+        private async Task<Timeline> UpdateTimelineAsync(Timeline timeline, Action<IDatabaseTransaction> update, CancellationToken cancellationToken)
+        {
+            using (var transaction = await _database.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
+            {
+                update(transaction);
+                var metadata = _documentDatabase.Query(transaction, TimelineDocumentDatabase.DocumentType,
+                    new DocumentQuery { Keys = new[] { timeline.TimelineKey } }).Single().Metadata;
+                _documentDatabase.Update(transaction, TimelineDocumentDatabase.DocumentType, metadata, null, JsonConvert.SerializeObject(timeline));
+                transaction.Commit();
+                return timeline;
+            }
+        }
+
+        private void CreateChangeLog(IDatabaseQueryable queryable, ChangeLog changeLog)
+        {
+            queryable.ExecuteNonQuery(_provider.CreateChangeLogSql(),
+                DbQueryParameter.Create("ChangeLogKey", changeLog.Key),
+                DbQueryParameter.Create("State", changeLog.CommitedRange?.To?.Format()),
+                DbQueryParameter.Create("Timestamp", changeLog.Timestamp));
+            queryable.ExecuteNonQuery(_provider.CreateChangeLogChangeTableSql(changeLog.Key));
+            queryable.ExecuteNonQuery(_provider.CreateChangeLogContentTableSql(changeLog.Key));
+        }
+
+        private void UpdateChangeLog(IDatabaseQueryable queryable, Timeline timeline, ChangeLog changeLog, RandomSequence lastChangeId)
+        {
+            if (queryable.ExecuteNonQuery(_provider.UpdateChangeLogSql(),
+                    DbQueryParameter.Create("ChangeLogKey", changeLog.Key),
+                    DbQueryParameter.Create("State", lastChangeId?.Format()),
+                    DbQueryParameter.Create("Timestamp", changeLog.Timestamp + 1),
+                    DbQueryParameter.Create("CurrentTimestamp", changeLog.Timestamp)) == 0)
+            {
+                throw new DBConcurrencyException($"Change log {changeLog.Key} of timeline {timeline.TimelineKey} was changed.");
+            }
+            changeLog.Timestamp++;
+        }
+
+        private void AppendChanges(IDatabaseQueryable queryable, Timeline timeline, ChangeLog changeLog, Change[] changes)
+        {
+            var lastChangeId = changes.Last().ChangeId;
+            UpdateChangeLog(queryable, timeline, changeLog, lastChangeId);
+
+            var contentId = _sequence.GetNextValue(queryable, "ChangeLogContent", 1);
+            queryable.Insert(_provider.ContentTable(changeLog.Key),
+                new[] { new object[] { contentId, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(changes, ContentSerializerSettings)) } });
+            queryable.ExecuteNonQuery(_provider.CreateChangeSql(changeLog.Key),
+                DbQueryParameter.Create("LastSequence", lastChangeId.Sequence),
+                DbQueryParameter.Create("ContentId", contentId));
+
+            changeLog.CommitedRange = new ChangeIdRange(changeLog.CommitedRange?.From ?? changes.First().ChangeId, lastChangeId);
+            changeLog.EntityId = Math.Max(changeLog.EntityId, changes.Max(c => c.EntityId));
+        }
+
+        private void ReplaceChanges(IDatabaseQueryable queryable, Timeline timeline, ChangeLog changeLog, Change[] changes)
+        {
+            queryable.ExecuteNonQuery(_provider.DeleteAllChangesSql(changeLog.Key));
+            queryable.ExecuteNonQuery(_provider.DeleteAllContentSql(changeLog.Key));
+            changeLog.CommitedRange = null;
+            if (changes.Length > 0)
+            {
+                AppendChanges(queryable, timeline, changeLog, changes);
+            }
+            else
+            {
+                UpdateChangeLog(queryable, timeline, changeLog, null);
             }
         }
 

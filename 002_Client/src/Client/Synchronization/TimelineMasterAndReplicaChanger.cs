@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared;
@@ -38,10 +39,10 @@ namespace ManicTime.Client.Synchronization {
                     // Don't lock rarely used timelines.
                     if (!shouldChangeToMaster && !shouldChangeToReplica) continue;
 
-                    using (var _2 = await _timelineLockService.LockTimelineForUpdateAsync(timeline.Name, TimeSpan.FromSeconds(3), cancellationToken).ConfigureAwait(false))
-                    using (var timelineLock = await _timelineLockService.LockTimelineAsync(timeline.Name, LockType.Exclusive, TimeSpan.FromSeconds(3), cancellationToken).ConfigureAwait(false)) {
+                    using (var _2 = await _timelineLockService.LockTimelineForUpdateAsync(timeline.TimelineKey, TimeSpan.FromSeconds(3), cancellationToken).ConfigureAwait(false))
+                    using (var timelineLock = await _timelineLockService.LockTimelineAsync(timeline.TimelineKey, LockType.Exclusive, TimeSpan.FromSeconds(3), cancellationToken).ConfigureAwait(false)) {
                         // Reload timeline.
-                        var reloadedTimeline = await _timelineService.GetTimelineAsync(timeline.Name, cancellationToken).ConfigureAwait(false);
+                        var reloadedTimeline = await _timelineService.GetTimelineAsync(timeline.TimelineKey, cancellationToken).ConfigureAwait(false);
                         if (reloadedTimeline == null) continue;
 
                         if (shouldChangeToMaster) {
@@ -61,6 +62,14 @@ namespace ManicTime.Client.Synchronization {
             } catch (OperationCanceledException) {
             } catch (TimeoutException) {
             }
+        }
+
+        private static bool ShouldChangeToMaster(Timeline timeline, SettingsServerTimeline[] serverTimelines) {
+            return timeline.PrivateChangeLog != null && !serverTimelines.Any(timeline.IsIncludedByServerTimeline);
+        }
+
+        private static bool ShouldChangeToReplica(Timeline timeline, SettingsServerTimeline[] serverTimelines) {
+            return timeline.PrivateChangeLog == null && serverTimelines.Any(timeline.IsIncludedByServerTimeline);
         }
     }
 }

@@ -2,6 +2,7 @@ namespace ManicTime.Client
 {
     using System;
     using System.Collections.Concurrent;
+    using System.Linq;
     using System.Reactive.Concurrency;
     using System.Reactive.Linq;
     using System.Reactive.Subjects;
@@ -18,6 +19,7 @@ namespace ManicTime.Client
     using Synchronization;
 
     using Timer = System.Timers.Timer;
+    using AsyncLock = Oblatix.ManicTime.Shared.AsyncHelpers.AsyncLock;
 
     public partial class TimelineSynchronizationController
     {
@@ -77,6 +79,64 @@ namespace ManicTime.Client
         public IObservable<TimelineSynchronizationStatusChanged> Observe()
         {
             return this._statusChangedSubject.ObserveOn(Scheduler.Default);
+        }
+
+        private async Task SynchronizeAsync()
+        {
+            var cancellationToken = this._cancellationTokenSource.Token;
+            try
+            {
+                var serverTimelines = this._appSettings.Settings.Data.ServerTimelines ?? new SettingsServerTimeline[0];
+                foreach (var timeline in await this._timelineCache.GetAllTimelinesAsync(cancellationToken).ConfigureAwait(false))
+                {
+                    var serverTimeline = serverTimelines.FirstOrDefault(timeline.IsIncludedByServerTimeline);
+                    if (serverTimeline != null && this._updatingTimelines.TryAdd(timeline.TimelineKey, true))
+                    {
+                        try
+                        {
+                            await this.SynchronizeTimelineAsync(timeline, serverTimeline, cancellationToken).ConfigureAwait(false);
+                        }
+                        finally
+                        {
+                            this._updatingTimelines.TryRemove(timeline.TimelineKey, out _);
+                        }
+                    }
+                }
+            }
+            catch (Exception exception) when (!(exception is OperationCanceledException))
+            {
+                ApplicationLog.WriteError(exception);
+            }
+            finally
+            {
+                using (await this._lock.LockAsync().ConfigureAwait(false))
+                {
+                    if (!cancellationToken.IsCancellationRequested)
+                    {
+                        this._updateTimer.Start();
+                    }
+                }
+            }
+        }
+
+        private async Task SynchronizeTimelineAsync(Shared.Storage.Timelines.Timeline timeline, SettingsServerTimeline serverTimeline, CancellationToken cancellationToken)
+        {
+            this._statusChangedSubject.OnNext(new TimelineSynchronizationStatusChanged(timeline, TimelineStatusChangeType.Started, null));
+            try
+            {
+                var localDatabase = this._createLocalTimelineDatabase();
+                localDatabase.Initialize(timeline.TimelineKey);
+                var remoteDatabase = this._createRemoteTimelineDatabase();
+                remoteDatabase.Initialize(timeline.TimelineKey, serverTimeline.ServerUrl, null);
+
+                await this._timelineSynchronizationService.SynchronizeAsync(localDatabase, remoteDatabase, cancellationToken).ConfigureAwait(false);
+                this._statusChangedSubject.OnNext(new TimelineSynchronizationStatusChanged(timeline, TimelineStatusChangeType.Completed, null));
+            }
+            catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
+            {
+                ApplicationLog.WriteError(exception);
+                this._statusChangedSubject.OnNext(new TimelineSynchronizationStatusChanged(timeline, TimelineStatusChangeType.ErrorOccured, exception));
+            }
         }
     }
 }

@@ -5,6 +5,6 @@ namespace ManicTime.Client.ServerActivityUpdating
 {
     public interface IActivityUpdateMaxChangeIdFilterProvider
     {
-        Storage.RandomSequence GetMaxChangeId(Change[] changes, ChangeLogSchema schema, out bool stop);
+        ManicTime.Storage.RandomSequence GetMaxChangeId(Change[] changes, ChangeLogSchema schema, out bool stop);
     }
 }

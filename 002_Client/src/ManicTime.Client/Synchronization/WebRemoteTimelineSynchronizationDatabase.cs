@@ -43,12 +43,12 @@ namespace ManicTime.Client.Synchronization
 
         public async Task<TimelineSynchronizationState> PublishTimelineAsync(string name, ChangeLogSchemaType schemaType, bool republish, CancellationToken cancellationToken)
         {
-            var serverHttpClient = _serverHttpClientFactory.CreateClient(_serverUrl, _credentials);
+            var serverHttpClient = CreateClient();
 
             ServerHttpResponse<ServerCommunication.V3.Resources.V3TimelineResource> response = await serverHttpClient.PublishTimeline(
                 TimelineKey,
                 name,
-                new ServerCommunication.V3.Resources.V3TimelineSchemaResource(schemaType),
+                ServerCommunication.V3.Resources.V3TimelineSchemaResource.Create(schemaType),
                 republish,
                 cancellationToken)
                                                                                                                       .ConfigureAwait(false);
@@ -60,13 +60,17 @@ namespace ManicTime.Client.Synchronization
 
         public async Task<TimelineSynchronizationState> GetTimelineStateAsync(CancellationToken cancellationToken)
         {
-            ServerHttpClientSender serverHttpClient = _serverHttpClientFactory.CreateClient(_serverUrl, _credentials);
+            var serverHttpClient = CreateClient();
 
             ServerHttpResponse<ServerCommunication.V3.Resources.V3TimelineResource> response = await serverHttpClient.GetTimelineAsync(
                 TimelineKey,
                 cancellationToken)
                                                                                                                       .ConfigureAwait(false);
             response.EnsureSuccessCode();
+            if (response.Resource == null)
+            {
+                throw new RemoteTimelineNotFoundException(TimelineKey);
+            }
             ServerCommunication.V3.Resources.V3TimelineResource result = response.EnsureHasContent();
 
             return CreateTimelineSynchronizationState(result);
@@ -74,7 +78,7 @@ namespace ManicTime.Client.Synchronization
 
         public async Task<TimelineSynchroniationChanges> GetNewPublicChangesAsync(RandomSequence afterChangeId, int maxChangeCount, CancellationToken cancellationToken)
         {
-            var serverHttpClient = _serverHttpClientFactory.CreateClient(_serverUrl, _credentials);
+            var serverHttpClient = CreateClient();
 
             ServerHttpResponse<ServerCommunication.V3.Resources.V3TimelineResource> response = await serverHttpClient.GetChangesAsync(
                 TimelineKey,
@@ -86,21 +90,18 @@ namespace ManicTime.Client.Synchronization
             ServerCommunication.V3.Resources.V3TimelineResource result = response.EnsureHasContent();
 
             return new TimelineSynchroniationChanges(
-                result.Changes.Select((c) => c.CreateChange()).ToArray(),
-                result.Changes.Length > 0 ? RandomSequence.Parse(result.Changes[result.Changes.Length - 1].Revision) : null,
-                result.Changes.Length > 0 ? RandomSequence.Parse(result.Changes[0].Revision) : null,
-                ChangeLogSchema.ParseFromKeys(result.Schema.Entities, result.Schema.Fields, result.Schema.Values));
+                CreateTimelineSynchronizationState(result),
+                result.Changes.Select((c) => c.CreateChange()).ToArray());
         }
 
         public async Task<TimelineSynchronizationState> AddPublicChangesAsync(ChangeLogSchemaType schemaType, RandomSequence expectedLastChangeId, Shared.Storage.Timelines.ChangeLogs.Change[] changes, string publicChangeLogLockKey, CancellationToken cancellationToken)
         {
-            var serverHttpClient = _serverHttpClientFactory.CreateClient(_serverUrl, _credentials);
+            var serverHttpClient = CreateClient();
             
             var changesRequest = new ServerCommunication.V3.Resources.V3ChangesPostRequestResource
             {
-                PublicChangeLogLockKey = publicChangeLogLockKey,
-                Schema = new ServerCommunication.V3.Resources.V3TimelineSchemaResource(schemaType),
-                LastChangeRevision = expectedLastChangeId != null ? expectedLastChangeId.ToString() : null,
+                Schema = ServerCommunication.V3.Resources.V3TimelineSchemaResource.Create(schemaType),
+                ExpectedLastChangeId = expectedLastChangeId != null ? expectedLastChangeId.ToString() : null,
                 Changes = changes.Select(ServerCommunication.V3.Resources.V3ChangeResource.Create).ToArray()
             };
 
@@ -115,12 +116,17 @@ namespace ManicTime.Client.Synchronization
                 RandomSequence.Parse(result.LastChangeId),
                 false,
                 RandomSequence.Parse(result.LastGarbageCollectedChangeId), 
-                changes.Length > 0);
+                true);
         }
 
         public Task UnlockPublicIfLockedAsync(string lockKey, CancellationToken cancellationToken)
         {
             throw new NotSupportedException();
+        }
+
+        private ServerCommunication.V3.ServerHttpClientV3 CreateClient()
+        {
+            return _serverHttpClientFactory.CreateHttpClientV3(_serverHttpClientFactory.CreateHttpClientSender(_credentials, null), _serverUrl);
         }
 
         private void AssertInitialized()

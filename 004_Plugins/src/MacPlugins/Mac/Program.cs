@@ -1,12 +1,19 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Autofac;
+using ManicTime.Client.ServerActivityUpdating;
+using ManicTime.Client.ServerCommunication;
+using ManicTime.Client.ServerCommunication.V3;
+using ManicTime.Client.Synchronization;
 using Oblatix.ManicTime.Common;
 using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.DeviceInformation;
 using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Services;
 using Shared.Storage.DatabaseInitialization.Sql;
 using Shared.Storage.Databases;
 using Shared.Storage.SQLite.Mac;
@@ -25,10 +32,9 @@ namespace ManicTimeTracker.Mac
                 return 1;
             }
 
-            using (Start(args[0]))
-            {
-                WaitForStop();
-            }
+            var container = Start(args[0]);
+            WaitForStop();
+            Stop(container);
             ApplicationLog.WriteInfo("Stopped.");
             return 0;
         }
@@ -44,6 +50,13 @@ namespace ManicTimeTracker.Mac
             builder.RegisterModule<SQLiteMacStorageModule>();
             builder.RegisterType<TimelineService>().As<ITimelineService>().As<ITimelineCache>().SingleInstance();
             builder.RegisterType<TimelineLockService>().SingleInstance();
+            builder.RegisterType<DeviceInfoReader>().As<IDeviceInfoReader>().SingleInstance();
+            builder.RegisterType<UrlCache>().SingleInstance();
+            builder.RegisterModule<ServerCommunicationV3Module>();
+            builder.RegisterModule<StorageServerActivityUpdatingModule>();
+            builder.RegisterModule<SynchronizationModule>();
+            builder.RegisterType<TimelineMasterAndReplicaChangeService>().As<IService>().SingleInstance();
+            builder.RegisterType<SynchronizationService>().As<IService>().SingleInstance();
             foreach (var type in typeof(Program).Assembly.GetTypes()
                 .Where(t => t.GetCustomAttribute<DatabaseServiceProviderAttribute>()?.Provider == "SQLite"))
             {
@@ -55,9 +68,22 @@ namespace ManicTimeTracker.Mac
             {
                 updater.Update();
             }
+            foreach (var service in container.Resolve<IEnumerable<IService>>())
+            {
+                service.StartAsync(CancellationToken.None).Wait();
+            }
 
             ApplicationLog.WriteInfo($"Started on {dataDir}.");
             return container;
+        }
+
+        public static void Stop(IContainer container)
+        {
+            foreach (var service in container.Resolve<IEnumerable<IService>>().Reverse())
+            {
+                service.StopAsync(CancellationToken.None).Wait();
+            }
+            container.Dispose();
         }
 
         private static void WaitForStop()

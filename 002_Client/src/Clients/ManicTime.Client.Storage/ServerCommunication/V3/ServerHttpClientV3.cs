@@ -63,7 +63,7 @@ namespace ManicTime.Client.ServerCommunication.V3
         public async Task<ServerHttpResponse> DeleteTimelineAsync(string timelineKey, CancellationToken cancellationToken)
         {
             var timelineResponse = await GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
-            if (timelineResponse == null)
+            if (timelineResponse.Resource == null)
             {
                 throw new InvalidOperationException(string.Format("Timeline {0} not found on server '{1}'.", timelineKey, _serverUrl));
             }
@@ -109,7 +109,7 @@ namespace ManicTime.Client.ServerCommunication.V3
             }
 
             var timelineResponse = await GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
-            if (timelineResponse == null)
+            if (timelineResponse.Resource == null)
             {
                 throw new InvalidOperationException("Timeline not found: " + timelineKey);
             }

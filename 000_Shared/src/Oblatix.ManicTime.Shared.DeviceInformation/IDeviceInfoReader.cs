@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.DeviceInformation
+{
+    public interface IDeviceInfoReader
+    {
+        DeviceInfo GetDeviceInfo();
+    }
+}

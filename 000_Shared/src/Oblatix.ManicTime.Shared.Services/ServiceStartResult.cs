@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.Services
+{
+    public enum ServiceStartResult
+    {
+        Success
+    }
+}

@@ -1,0 +1,22 @@
+using System;
+using System.Reflection;
+using System.Runtime.InteropServices;
+
+namespace Oblatix.ManicTime.Shared.SystemInformation
+{
+    public class SystemInfo
+    {
+        public static readonly SystemInfo Current = new SystemInfo
+        {
+            OperatingSystem = RuntimeInformation.OSDescription,
+            ApplicationVersion = (Assembly.GetEntryAssembly() ?? typeof(SystemInfo).Assembly).GetName().Version?.ToString(),
+            MachineName = Environment.MachineName
+        };
+
+        public string OperatingSystem { get; private set; }
+
+        public string ApplicationVersion { get; private set; }
+
+        public string MachineName { get; private set; }
+    }
+}

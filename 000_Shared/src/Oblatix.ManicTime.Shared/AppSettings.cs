@@ -1,0 +1,12 @@
+namespace Oblatix.ManicTime.Shared
+{
+    public class AppSettings
+    {
+        public AppSettings(AppSettingsData data)
+        {
+            Data = data;
+        }
+
+        public AppSettingsData Data { get; }
+    }
+}

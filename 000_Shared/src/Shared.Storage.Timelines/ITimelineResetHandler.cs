@@ -1,0 +1,6 @@
+namespace Shared.Storage.Timelines
+{
+    public interface ITimelineResetHandler
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shared.Storage.Timelines
+{
+    public enum LockType
+    {
+        Exclusive
+    }
+}

@@ -1,0 +1,11 @@
+namespace ManicTime.Client.ServerActivityUpdating
+{
+    public interface IPublishTimelineDetailsProvider
+    {
+        string[] AllPublishTimelineNames { get; }
+
+        PublishTimelineDetails GetPublishTimelineDetails(string timelineKey);
+
+        PublishTimelineDetails[] GetAllPublishTimelineDetails();
+    }
+}
