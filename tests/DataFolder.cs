@@ -10,14 +10,13 @@ namespace ManicTimeTests
 {
     public sealed class DataFolder : IDisposable
     {
-        public DataFolder(string settings = null)
+        public const string LocalStoreDisabled = "\"tracking.localStore.enabled\": false";
+
+        public DataFolder(string settings = "{ " + LocalStoreDisabled + " }")
         {
             Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ManicTimeTests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path);
-            if (settings != null)
-            {
-                File.WriteAllText(System.IO.Path.Combine(Path, "settings.json"), settings);
-            }
+            File.WriteAllText(System.IO.Path.Combine(Path, "settings.json"), settings);
             Container = Program.Start(Path);
         }
 

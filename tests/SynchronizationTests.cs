@@ -45,7 +45,7 @@ namespace ManicTimeTests
 
         private static string Settings(string serverUrl, params string[] timelineTypes)
         {
-            return $"{{ \"serverTimelines\": [ {{ \"serverUrl\": \"{serverUrl}\", \"timelineTypes\": [ {string.Join(", ", timelineTypes.Select(t => $"\"{t}\""))} ] }} ] }}";
+            return $"{{ {DataFolder.LocalStoreDisabled}, \"serverTimelines\": [ {{ \"serverUrl\": \"{serverUrl}\", \"timelineTypes\": [ {string.Join(", ", timelineTypes.Select(t => $"\"{t}\""))} ] }} ] }}";
         }
 
         private static ServerHttpClientV3 CreateClient(IContainer container, string serverUrl)
@@ -183,7 +183,7 @@ namespace ManicTimeTests
                 Assert.Empty(service.GetNewPublicChangesAsync(applications, null, 100, None).Result.Changes);
                 Assert.Equal(3, service.GetEntityIdByEntityKeyAsync(applications, EntityTypes.Group, "mail", None).Result);
 
-                File.WriteAllText(settingsPath, "{ \"serverTimelines\": [] }");
+                File.WriteAllText(settingsPath, "{ " + DataFolder.LocalStoreDisabled + ", \"serverTimelines\": [] }");
                 await WaitUntilAsync(() => service.GetTimelineAsync(applications, None).Result.PrivateChangeLog == null);
                 Assert.Equal(new[] { 2, 3 }, service.GetNewPublicChangesAsync(applications, null, 100, None).Result.Changes.Select(c => c.EntityId));
             }

@@ -24,12 +24,12 @@ namespace ManicTime.Storage
 
         public static RandomSequence CreateNew()
         {
-            return new RandomSequence(1, DateTime.UtcNow.Ticks, Random.Shared.Next());
+            return new RandomSequence(1, DateTime.Now.Ticks, Random.Shared.Next());
         }
 
         public RandomSequence Next()
         {
-            return new RandomSequence(Id1 + 1, Math.Max(Id2, DateTime.UtcNow.Ticks), Random.Shared.Next());
+            return new RandomSequence(Id1 + 1, Math.Max(Id2, DateTime.Now.Ticks), Random.Shared.Next());
         }
 
         public static RandomSequence Parse(string value)

@@ -9,6 +9,11 @@ namespace Oblatix.ManicTime.Shared.Logging
             Write("INFO", message);
         }
 
+        public static void WriteError(string message)
+        {
+            Write("ERROR", message);
+        }
+
         public static void WriteError(Exception ex)
         {
             Write("ERROR", ex.ToString());

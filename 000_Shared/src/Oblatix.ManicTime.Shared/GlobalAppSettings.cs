@@ -34,6 +34,16 @@ namespace Oblatix.ManicTime.Shared
             ServerTimelines = Get<global::ManicTime.Client.Synchronization.SettingsServerTimeline[]>("serverTimelines")
         });
 
+        public IGlobalAppSettingsSnapshot GetSnapshot()
+        {
+            return this;
+        }
+
+        public TimeSpan GetDefaultTimelineItemSpan(global::Shared.Storage.Timelines.ChangeLogs.Schema.ChangeLogSchemaType type)
+        {
+            return TimeSpan.FromMinutes(1);
+        }
+
         public IObservable<AppSettings> ObserveUpdates()
         {
             return _updates.AsObservable();
@@ -58,6 +68,11 @@ namespace Oblatix.ManicTime.Shared
         public string DataDir()
         {
             return _dataDir;
+        }
+
+        public string LogsDir()
+        {
+            return Path.Combine(_dataDir, "Logs");
         }
 
         public void Dispose()

@@ -7,5 +7,9 @@ namespace Oblatix.ManicTime.Shared
         string GetDatabaseSetting(string databaseName, string databaseType, string settingName);
 
         string DataDir();
+
+        string LogsDir();
+
+        T Get<T>(string key);
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using ManicTime.Storage;
 
 namespace Shared.Storage.Timelines.ChangeLogs.Schema
 {
@@ -11,11 +12,14 @@ namespace Shared.Storage.Timelines.ChangeLogs.Schema
 
         public static readonly ChangeLogSchema[] All = { ComputerUsage, Application, Document, Tag };
 
+        public static readonly Func<RandomSequence, RandomSequence, bool> DeletionChangeIdAfter =
+            (changeId, afterChangeId) => changeId.Id2 > afterChangeId.Id2;
+
         private static ChangeLogSchema Create(string name, params ChangeLogEntityType[] entityTypes)
         {
             return new ChangeLogSchema(new ChangeLogSchemaType(null, name, new Version(1, 0)),
             [
-                new ChangeLogEntityType(EntityTypes.Activity, null),
+                new ChangeLogEntityType(EntityTypes.Activity, "key"),
                 new ChangeLogEntityType(EntityTypes.Group, "key"),
                 new ChangeLogEntityType(EntityTypes.Folder, "key"),
                 .. entityTypes

@@ -13,7 +13,10 @@ namespace Shared.Storage.Timelines.Diagnostics
         public SystemEnvironment(TimeSpan utcOffset)
         {
             _values["utcOffset"] = utcOffset.ToString();
+            ClockSettings = new ClockSettings(utcOffset);
         }
+
+        public ClockSettings ClockSettings { get; }
 
         public static SystemEnvironment CreateCurrent(SystemInfo systemInfo, DeviceInfo deviceInfo)
         {

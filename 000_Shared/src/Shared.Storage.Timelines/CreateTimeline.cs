@@ -1,4 +1,6 @@
+using System;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
+using Shared.Storage.Timelines.Diagnostics;
 
 namespace Shared.Storage.Timelines
 {
@@ -8,6 +10,12 @@ namespace Shared.Storage.Timelines
 
         public ChangeLogSchemaType Type { get; set; }
 
+        public TimeSpan ItemSpan { get; set; }
+
         public string Key { get; set; }
+
+        public SystemEnvironment Clock { get; set; }
+
+        public TimelineSettings Settings { get; set; }
     }
 }

@@ -20,6 +20,12 @@ namespace Shared.Storage.Timelines
 
         public ChangeLog PrivateChangeLog { get; set; }
 
+        [JsonIgnore]
+        public RandomSequence LastChangeId => GetLastChangeId();
+
+        [JsonIgnore]
+        public int LastEntityId => PrivateChangeLog?.EntityId ?? PublicChangeLog.EntityId;
+
         public RandomSequence GetLastChangeId()
         {
             return PrivateChangeLog?.CommitedRange?.To ?? PublicChangeLog.CommitedRange?.To;

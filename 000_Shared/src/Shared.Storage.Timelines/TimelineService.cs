@@ -8,6 +8,7 @@ using ManicTime.Storage;
 using Shared.Storage.DocumentDb;
 using Shared.Storage.Timelines.Caching;
 using Shared.Storage.Timelines.ChangeLogs;
+using Shared.Storage.Timelines.ChangeLogs.Schema;
 using Shared.Storage.Timelines.ChangeLogs.Indexes;
 using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
 using Shared.Storage.Timelines.Diagnostics;
@@ -162,12 +163,77 @@ namespace Shared.Storage.Timelines
             return new TimelineChanges(timeline, changes);
         }
 
+        public async Task<IEnumerable<ActivityChange>> GetActivityChangesAfterFromTimelineWhereAsync(string timelineKey, ChangeLogSchemaType schemaType,
+            Func<RandomSequence, RandomSequence, bool> where, RandomSequence afterChangeId, CancellationToken cancellationToken)
+        {
+            var changes = await GetActivityChangesAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            return changes.Where(c => where(c.ChangeId, afterChangeId)).Reverse().ToArray();
+        }
+
+        public async Task<IEnumerable<ActivityChange>> GetActivityChangesAfterByKeysAsync(string timelineKey, ChangeLogSchemaType schemaType,
+            Guid[] activityKeys, RandomSequence afterChangeId, int maxCount, CancellationToken cancellationToken)
+        {
+            var changes = await GetActivityChangesAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            return changes
+                .Where(c => activityKeys.Contains((Guid)c.EntityKey) && (afterChangeId == null || c.ChangeId.Sequence > afterChangeId.Sequence))
+                .Take(maxCount)
+                .ToArray();
+        }
+
+        public async Task<ActivityChange> GetLastActivityByKeyBeforeAsync(string timelineKey, ChangeLogSchemaType schemaType, Guid activityKey,
+            DateTimeOffset time, CancellationToken cancellationToken)
+        {
+            var changes = await GetActivityChangesAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            return changes.LastOrDefault(c => (Guid)c.EntityKey == activityKey && c.ChangeType != ChangeType.Delete && c.Time <= time.UtcDateTime);
+        }
+
+        public async Task<ActivityChange> GetFirstActivityByKeyAsync(string timelineKey, ChangeLogSchemaType schemaType, Guid activityKey,
+            Func<RandomSequence, RandomSequence, bool> where, CancellationToken cancellationToken)
+        {
+            var changes = await GetActivityChangesAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            return changes.FirstOrDefault(c => (Guid)c.EntityKey == activityKey && c.ChangeType != ChangeType.Delete);
+        }
+
+        public async Task<TimelineGroupChanges> GetGroupsChangesFromTimelineWhereAsync(string timelineKey, ChangeLogSchemaType schemaType,
+            Func<RandomSequence, RandomSequence, bool> where, RandomSequence afterChangeId, CancellationToken cancellationToken)
+        {
+            var changes = await GetAllChangesAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            return new TimelineGroupChanges(changes
+                .Where(c => c.EntityType == Shared.Storage.Timelines.ChangeLogs.Schema.EntityTypes.Group && where(c.ChangeId, afterChangeId))
+                .Select(c => new EntityChange(c, (c.NewValues ?? c.OldValues)?.GetValueOrDefault<string>("key")))
+                .ToArray());
+        }
+
+        public async Task<TimelineApplicationChanges> GetApplicationChangesFromTimelineWhereAsync(string timelineKey, ChangeLogSchemaType schemaType,
+            Func<RandomSequence, RandomSequence, bool> where, RandomSequence fromChangeId, RandomSequence toChangeId, CancellationToken cancellationToken)
+        {
+            var changes = await GetActivityChangesAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            return new TimelineApplicationChanges(changes.Where(c => where(c.ChangeId, fromChangeId) && !where(c.ChangeId, toChangeId)).ToArray());
+        }
+
         public async Task<int?> GetEntityIdByEntityKeyAsync(string timelineKey, string entityType, string entityKey, CancellationToken cancellationToken)
         {
             using (var transaction = await _indexDatabase.StartTransactionAsync(cancellationToken).ConfigureAwait(false))
             {
                 return _entityKeyIndexDatabase.GetEntityId(transaction, timelineKey, entityType, entityKey);
             }
+        }
+
+        private async Task<Change[]> GetAllChangesAsync(string timelineKey, CancellationToken cancellationToken)
+        {
+            var timeline = await GetExistingTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            var publicChanges = await _timelineDatabase.GetChangesAsync(timeline.PublicChangeLog, null, int.MaxValue, cancellationToken).ConfigureAwait(false);
+            return publicChanges.Concat(await GetPrivateChangesAsync(timeline, cancellationToken).ConfigureAwait(false)).ToArray();
+        }
+
+        private async Task<ActivityChange[]> GetActivityChangesAsync(string timelineKey, CancellationToken cancellationToken)
+        {
+            return (await GetAllChangesAsync(timelineKey, cancellationToken).ConfigureAwait(false))
+                .Where(c => c.EntityType == Shared.Storage.Timelines.ChangeLogs.Schema.EntityTypes.Activity)
+                .Select(c => (Change: c, Key: (c.NewValues ?? c.OldValues)?.GetValueOrDefault<string>("key")))
+                .Where(c => c.Key != null)
+                .Select(c => new ActivityChange(c.Change, Guid.Parse(c.Key)))
+                .ToArray();
         }
 
         private static void AssertLastChangeId(Timeline timeline, RandomSequence lastChangeId, RandomSequence expectedLastChangeId)

@@ -56,6 +56,21 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
             _groupKeyFieldName = groupEntityType.KeyFieldName;
         }
 
+        public LocalStoreProcessingTimelineState(LocalStoreChangeGenerator changeGenerator, ChangeLogSchema timelineSchema, string timelineKey,
+            RandomSequence lastChangeId, int? lastEntityId)
+            : this(new Timeline
+            {
+                TimelineKey = timelineKey,
+                SchemaName = timelineSchema.Type.Name,
+                PublicChangeLog = new ChangeLog
+                {
+                    CommitedRange = lastChangeId == null ? null : new ChangeIdRange(lastChangeId, lastChangeId),
+                    EntityId = lastEntityId ?? 0
+                }
+            })
+        {
+        }
+
         public RandomSequence LastChangeIdBeforeUpdate { get; private set; }
         public int LastEntityIdBeforeUpdate { get; private set; }
 
@@ -72,6 +87,41 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
         }
 
         public ChangeLogSchema TimelineSchema => _timelineBeforeUpdate.Schema;
+
+        public string TimelineType => TimelineSchema.Type.Name;
+
+        public bool UpdateChangeTime(DateTime eventTime)
+        {
+            return eventTime <= DateTime.UtcNow;
+        }
+
+        public int? GetGroupIdByEntityKey(Guid groupKey)
+        {
+            return _entityKeyByEntityId
+                .Where(e => Equals(e.Value, groupKey))
+                .Select(e => (int?)e.Key)
+                .FirstOrDefault();
+        }
+
+        public void AddDeleteActivityChange(Change change, RandomSequence changeId)
+        {
+            AddChange(new Change(changeId, ChangeType.Delete, change.EntityType, change.EntityId, change.NewValues, null, DateTime.UtcNow),
+                ((EntityChange)change).EntityKey);
+        }
+
+        public void AddRedoDeleteGroupChange(RandomSequence deletedChangeId, RandomSequence changeId, int entityId, Guid groupKey,
+            int? localGroupId, ChangeType changeType)
+        {
+            AddChange(new Change(changeId, changeType, EntityTypes.Group, localGroupId ?? entityId, null,
+                EntityValues.CreateNonNullValues(new KeyValuePair<string, object>(_groupKeyFieldName, groupKey.ToString())), DateTime.UtcNow), groupKey);
+        }
+
+        public void AddRedoDeleteActivityChange(ITimelineService timelineService, string timelineKey, ChangeLogSchemaType schemaType,
+            ActivityChange deleteChange, RandomSequence changeId)
+        {
+            AddChange(new Change(changeId, ChangeType.Create, deleteChange.EntityType, deleteChange.EntityId, null, deleteChange.OldValues,
+                DateTime.UtcNow), deleteChange.EntityKey);
+        }
 
         public bool ContainsChanges => _changes.Any();
 

@@ -5,6 +5,8 @@ using Oblatix.ManicTime.Shared.Helpers;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
 using ManicTime.Storage;
+using Newtonsoft.Json.Linq;
+using Shared.Storage.Timelines;
 
 namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 {
@@ -89,9 +91,22 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
             return change;
         }
 
+        public ActivityGroupChange CreateActivityTimeChange(RandomSequence changeId, DateTimeOffset? startTime, string timelineType,
+            ActivityChange oldChange, DateTimeOffset? endTime)
+        {
+            var oldTimeInterval = oldChange.NewValues.GetActivityTimeInterval();
+            var timeInterval = ActivityTimeInterval.CreateValidOrNull(startTime ?? oldTimeInterval.Start, endTime ?? oldTimeInterval.End);
+            if (timeInterval == null)
+                throw new InvalidOperationException(string.Format("Invalid time interval: {0} - {1}", startTime, endTime));
+
+            var newValues = new EntityValues((JObject)oldChange.NewValues.Values.DeepClone());
+            newValues.Values[timeInterval.CreateFieldValue().Key] = JToken.FromObject(timeInterval);
+            return new ActivityGroupChange(changeId, oldChange.EntityId, oldChange.NewValues, newValues);
+        }
+
         public IEnumerable<Change> CreateTimelineChanges(string schemaName)
         {
-            RandomSequence changeId = null;
+            RandomSequence changeId = RandomSequence.CreateNew();
 
             if (schemaName == ChangeLogSchemas.Application.Type.Name)
             {

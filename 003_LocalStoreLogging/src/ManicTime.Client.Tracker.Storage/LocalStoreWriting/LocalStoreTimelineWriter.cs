@@ -13,6 +13,7 @@ using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
 using Oblatix.ManicTime.Shared.DeviceInformation;
 using Oblatix.ManicTime.Shared.Exceptions;
+using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.SystemInformation;
 
@@ -25,6 +26,7 @@ using ManicTime.Client.Tracker.TimelineCommandGenerators.Commands;
 using ManicTime.Storage;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
+using Shared.Storage.Timelines.ChangeLogs.Schema;
 using Shared.Storage.Timelines.Diagnostics;
 
 namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
@@ -99,15 +101,14 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                 await ExecuteTimelineServiceAsync(
                         async ct =>
                         {
+                            _localStoreLog?.AddAsync(LogEntryType.Debug, new FlushStarted());
                             //only on first try we remove all unprocessed events, 
                             //so race condition with event tracker doesn't happen.
-                            TimelineCommandGeneratorSettings generatorSettings;
                             LocalStoreBatch batch;
                             if (_uncommitedBatch != null)
                             {
                                 //uncommited batch from last try
                                 batch = _uncommitedBatch;
-                                generatorSettings = _uncommitedBatch.CommandGeneratorSettings;
                             }
                             else
                             {
@@ -121,155 +122,100 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                                     ?? DeviceTimeObserver.Instance.LastObservedTime
                                     ?? DateTimeOffset.Now;
 
-                                generatorSettings = new TimelineCommandGeneratorSettings(
-                                    lastObservedTime, ce => _localStoreLog.AddAsync(LogEntryType.Information, ce));
+                                var generatorSettings = new TimelineCommandGeneratorSettings(
+                                    lastObservedTime, ce => _localStoreLog?.AddAsync(LogEntryType.Info, ce));
                                 foreach (var e in unprocessedEvents)
                                 {
                                     _commandGenerator.ProcessEvent(e, generatorSettings);
                                 }
 
                                 var commandBatches = _commandGenerator.FlushCommands(generatorSettings);
-                                commandBatches.ForEach(
+                                commandBatches.Each(
                                     kv =>
                                     {
-                                        _localStoreLog.AddAsync(
+                                        _localStoreLog?.AddAsync(
                                             LogEntryType.Debug,
                                             new CommandBatchCreated(kv.Key, kv.Value));
                                     });
 
-                                Tuple<string[], string>[] commandExecutions;
-                                if (_changeGenerator.TryGenerateChanges(commandBatches, out commandExecutions))
+                                batch = new LocalStoreBatch(unprocessedEvents) { CommandsByCommandType = commandBatches };
+                                _localStoreLog?.AddAsync(LogEntryType.Debug, new EventBatchCreated(batch.Events));
+                                if (commandBatches.Count == 0)
                                 {
-                                    var createdTimelinesKeys = commandBatches
-                                        .Keys
-                                        .Select(tct => (tct as CreateTimelineCommandType)?.TimelineKey)
-                                        .Where(k => k != null)
-                                        .ToArray();
-                                    batch = new LocalStoreBatch(generatorSettings, commandExecutions, createdTimelinesKeys);
-                                }
-                                else
-                                {
-                                    _localStoreLog.AddAsync(
-                                        LogEntryType.Information,
-                                        new Message("No changes."),
-                                        new CommandBatch(commandBatches));
+                                    _localStoreLog?.AddAsync(
+                                        LogEntryType.Info,
+                                        new Message("No changes."));
+                                    RemoveEventsFromUnprocessedQueue(batch.Events.Length).Count();
                                     return;
                                 }
 
                                 _uncommitedBatch = batch;
                             }
 
-                            //We use final lastObservedTime because when we reach this line we are 100% sure that all used
-                            //timelines now have changes and because EnsureTimelinesAsync has very low probability to take
-                            //so much time that final lastObservedTime gets to old to probably cause bad performance.
-                            //That implicates that if command generator is generating create command, then last
-                            //observed time will be in that command.
-                            //We are passing created timelines here to prevent Oblatix.ManicTime.Shared.ApplicationLog from
-                            //saying Please wait. Waiting for main app to create timeline X. Although we just have created
-                            //timeline X.
-                            await
-                                _changeGenerator.EnsureTimelinesAsync(
-                                    batch.CommandGeneratorSettings.LastObservedTime,
-                                    batch.CreatedTimelineKeys,
-                                    ct)
-                                .ConfigureAwait(false);
-
-                            var committedKeys = batch.CommitedTimelineKeys;
-                            var allKeys = batch.ChangeCommandTimelineKeysForExecutions
-                                .SelectMany(ce => ce.Item1);
-                            var uncommitedTimelinesKeys = allKeys.Where(key => !committedKeys.Contains(key)).ToArray();
-
-                            var multiTimelineLock = await _changeGenerator.LockTimelinesAsync(
-                                    uncommitedTimelinesKeys,
-                                    TimeSpan.FromSeconds(90),
-                                    ct)
+                            //Timelines are created, if they do not exist yet, before they are locked, so all
+                            //timelines that the commands write to exist and none of them changes until commit.
+                            var multiTimelineLock = await _changeGenerator.LockAndGetTimelinesForUpdateAsync(ct)
                                 .ConfigureAwait(false);
                             using (multiTimelineLock)
                             {
-                                var states =
-                                    (await _changeGenerator.LoadStatesAsync(uncommitedTimelinesKeys, ct).ConfigureAwait(false))
-                                    .ToDictionary(c => c.TimelineKey, c => c);
-                                try
+                                var timelines = multiTimelineLock.Timelines;
+                                foreach (var commands in batch.CommandsByCommandType)
                                 {
-                                    batch.Execute(states);
-                                }
-                                catch (Exception e)
-                                {
-                                    throw new EnsureException(
-                                        $"Batch execute failed. {Environment.NewLine}Commands: {Environment.NewLine + string.Join($"{Environment.NewLine}", batch.CommandBatch.Commands.Select(c => $"{c.CommandType}  {String.Join(", ", c.Parameters)}")) }",
-                                        e);
-                                }
-
-                                foreach (var uncommitedTimelineKey in uncommitedTimelinesKeys)
-                                {
-                                    string changesKey;
-                                    Change[] newChanges;
-                                    RandomSequence expectedLastChangeId;
-                                    var state = states[uncommitedTimelineKey];
-                                    if (!batch.TryGetTimelineChanges(
-                                        state,
-                                        out changesKey,
-                                        out newChanges,
-                                        out expectedLastChangeId))
+                                    LocalStoreChangeGeneratorTimelineState[] states;
+                                    try
                                     {
-                                        // no change from this batch
-                                        continue;
+                                        states = await _changeGenerator.CreateChangesByTimelineKeyAsync(timelines, commands.Key, commands.Value, ct)
+                                            .ConfigureAwait(false);
+                                    }
+                                    catch (Exception e)
+                                    {
+                                        throw new EnsureException(
+                                            $"Batch execute failed. {Environment.NewLine}Commands: {Environment.NewLine + string.Join($"{Environment.NewLine}", commands.Value.Select(c => $"{commands.Key}  {c.GetType().Name}")) }",
+                                            e);
                                     }
 
-                                    await
-                                        CommitChangesAsync(
-                                            changesKey,
-                                            expectedLastChangeId,
-                                            newChanges,
-                                            ct)
-                                        .ConfigureAwait(false);
+                                    foreach (var state in states)
+                                    {
+                                        if (batch.CommitedTimelineKeys.Contains(state.TimelineKey))
+                                        {
+                                            // no change from this batch
+                                            continue;
+                                        }
 
-                                    //Commit to uncommited batch after we are sure that commit is succeeded
-                                    //This uncommited batch commiting is still not atomic, but it's also not important
-                                    //since PK constrains are not broken when uncommited batches and its commited batches
-                                    //are being executedocasionally after inital execution
-                                    batch.SetIsCommited(uncommitedTimelineKey, true);
+                                        batch.CommitingChangeGeneratorTimelineState = state;
+                                        foreach (var change in state.Changes.Where(c => c.EntityType == EntityTypes.Activity && c.NewValues != null))
+                                        {
+                                            change.NewValues.Values["key"] = state.EntityKeyByEntityId[change.EntityId].ToString();
+                                        }
+                                        await
+                                            CommitChangesAsync(
+                                                state.TimelineKey,
+                                                state.LastChangeIdBeforeUpdate,
+                                                state.Changes,
+                                                ct)
+                                            .ConfigureAwait(false);
+
+                                        //Commit to uncommited batch after we are sure that commit is succeeded
+                                        //This uncommited batch commiting is still not atomic, but it's also not important
+                                        //since PK constrains are not broken when uncommited batches and its commited batches
+                                        //are being executedocasionally after inital execution
+                                        batch.CommitedTimelineKeys.Add(state.TimelineKey);
+                                        _changeGenerator.CommitTimelineState(state.TimelineKey, state);
+                                        _localStoreLog?.AddAsync(LogEntryType.Info, new ChangeBatchCommited(state));
+                                    }
+
+                                    timelines = await Task.WhenAll(timelines.Select(t => _timelineService.GetTimelineAsync(t.TimelineKey, ct)))
+                                        .ConfigureAwait(false);
                                 }
 
                                 _uncommitedBatch = null;
                                 //remove from unprocessed events only what we commited
-                                RemoveEventsFromUnprocessedQueue(batch.CommandGeneratorSettings.ProcessedEventsCount).Count();
+                                RemoveEventsFromUnprocessedQueue(batch.Events.Length).Count();
                             }
+                            _localStoreLog?.AddAsync(LogEntryType.Debug, new FlushEnded());
                         },
                         cancellationToken)
                     .ConfigureAwait(false);
-            }
-        }
-
-        private async Task CommitBatchAsync(LocalStoreBatch batch, CancellationToken cancellationToken)
-        {
-            foreach (var commandExecution in batch.CommandExecutions)
-            {
-                string changesKey;
-                Change[] newChanges;
-                RandomSequence expectedLastChangeId;
-                if (!batch.TryGetTimelineChanges(commandExecution, out changesKey, out newChanges, out expectedLastChangeId))
-                {
-                    //this state wasn't commited, so we didn't generate new changes for it on this level
-                    continue;
-                }
-
-                if (await IsChangeCommitedAsync(changesKey, expectedLastChangeId, cancellationToken).ConfigureAwait(false))
-                {
-                    // changes are beeing repeated, because of some error. Change Ids are expected, so we have detected
-                    // that growth of Ids equals number of changes, or in other words, changes with Ids that we would insert,
-                    // are already inserted. This is typical for remote clients, from where we are replicating if original source
-                    // database has been restored to the last backup.
-                    continue;
-                }
-
-                await
-                    CommitChangesAsync(
-                            changesKey,
-                            expectedLastChangeId,
-                            newChanges,
-                            cancellationToken)
-                        .ConfigureAwait(false);
             }
         }
 

@@ -9,11 +9,15 @@ using ManicTime.Client.ServerActivityUpdating;
 using ManicTime.Client.ServerCommunication;
 using ManicTime.Client.ServerCommunication.V3;
 using ManicTime.Client.Synchronization;
+using ManicTime.Client.Tracker.EventTracking;
+using ManicTime.Client.Tracker.Storage.LocalStoreWriting;
+using ManicTime.Client.Tracker.TimelineCommandGenerators;
 using Oblatix.ManicTime.Common;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.DeviceInformation;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Services;
+using Plugins.Mac;
 using Shared.Storage.DatabaseInitialization.Sql;
 using Shared.Storage.Databases;
 using Shared.Storage.SQLite.Mac;
@@ -57,6 +61,11 @@ namespace ManicTimeTracker.Mac
             builder.RegisterModule<SynchronizationModule>();
             builder.RegisterType<TimelineMasterAndReplicaChangeService>().As<IService>().SingleInstance();
             builder.RegisterType<SynchronizationService>().As<IService>().SingleInstance();
+            builder.RegisterModule<FakeMacPluginsModule>();
+            builder.RegisterModule<LocalStoreWritingModule>();
+            builder.RegisterType<EventTracker>().As<IEventTracker>().SingleInstance();
+            builder.RegisterType<AggregateTimelineCommandGenerator>().SingleInstance();
+            builder.RegisterType<SystemEventTrackingService>().As<IService>().SingleInstance();
             foreach (var type in typeof(Program).Assembly.GetTypes()
                 .Where(t => t.GetCustomAttribute<DatabaseServiceProviderAttribute>()?.Provider == "SQLite"))
             {

@@ -5,25 +5,15 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Configuration;
 using Oblatix.ManicTime.Shared.DeviceInformation;
 using Oblatix.ManicTime.Shared.DocumentTracking;
-using Oblatix.ManicTime.Shared.Extensions;
 using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Time;
-using ManicTime.Client.Combine;
 using ManicTime.Client.DocumentTracking;
-using ManicTime.Client.Reporting;
-using ManicTime.Client.Reporting.Settings;
-using ManicTime.Client.Storage;
 using ManicTime.Client.Synchronization;
-using ManicTime.Client.Timelines;
-using ManicTime.Client.Tracker.Settings;
 using ManicTime.Client.Tracker.TimelineCommandGenerators.Commands;
 using ManicTime.Client.Tracker.TimelineCommandGenerators.TimelineEventFactory;
 using ManicTime.Storage;
 using Shared.Storage;
-using Shared.Storage.ActivityDetails;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
@@ -189,6 +179,11 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                         }
                     };
                     var timelineKey = await _timelineService.CreateTimelineAsync(timelineDescription, cancellationToken).ConfigureAwait(false);
+                    var timelineChanges = _changeFactory.CreateTimelineChanges(timelineSchema.Type.Name).ToArray();
+                    if (timelineChanges.Any())
+                    {
+                        await _timelineService.AddChangesAsync(timelineKey, null, timelineChanges, systemEnvironment, cancellationToken).ConfigureAwait(false);
+                    }
                     timelineKeyList.Add(timelineKey);
                 }
                 else

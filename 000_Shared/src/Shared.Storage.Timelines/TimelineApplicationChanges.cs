@@ -1,0 +1,12 @@
+namespace Shared.Storage.Timelines
+{
+    public class TimelineApplicationChanges
+    {
+        public TimelineApplicationChanges(ActivityChange[] activitiesWithGroups)
+        {
+            ActivitiesWithGroups = activitiesWithGroups;
+        }
+
+        public ActivityChange[] ActivitiesWithGroups { get; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace ManicTime.Client.Tracker.TimelineCommandGenerators.TimelineEventFactory
+{
+    public class Applications : TimelineEventFactory
+    {
+    }
+}

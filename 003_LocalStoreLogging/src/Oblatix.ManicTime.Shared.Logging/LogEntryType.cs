@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Shared.Logging
+{
+    public enum LogEntryType
+    {
+        Debug,
+        Info
+    }
+}

@@ -1,0 +1,7 @@
+namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
+{
+    public interface IApplicationMonitor
+    {
+        ApplicationWindow GetActiveApplication();
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace ManicTime.Client.Tracker.EventTracking.Publishers.ComputerUsageTracking.InactivityTracking
+{
+    public interface IInputMonitor
+    {
+        DateTimeOffset GetLastInputTime();
+    }
+}

@@ -1,0 +1,8 @@
+namespace ManicTime.Client.Tracker.EventTracking.Publishers.ComputerUsageTracking
+{
+    public enum ComputerUsageType
+    {
+        Active,
+        Away
+    }
+}

@@ -1,0 +1,7 @@
+namespace ManicTime.Client.Tracker.EventTracking.Publishers.ComputerUsageTracking
+{
+    public interface IComputerUsageTypeMonitor
+    {
+        ComputerUsageType GetComputerUsageType();
+    }
+}
