@@ -11,8 +11,13 @@ namespace ManicTime.Client.Tracker.TimelineCommandGenerators.TimelineEventFactor
             int? groupId, int? categoryId, TimelineGroup labels, string notes, string path, byte[] icon16, byte[] icon32,
             LocalStoreChangeFactory changeFactory)
         {
-            return changeFactory.CreateActivityChange(state.TimelineSchema, state.UpdateLastChangeId(), state.UpdateLastEntityId(), null,
+            var change = changeFactory.CreateActivityChange(state.TimelineSchema, state.UpdateLastChangeId(), state.UpdateLastEntityId(), null,
                 title, groupId.Value, true, startTime, endTime);
+            if (categoryId != null)
+            {
+                change.NewValues.Values["categoryId"] = categoryId;
+            }
+            return change;
         }
     }
 }

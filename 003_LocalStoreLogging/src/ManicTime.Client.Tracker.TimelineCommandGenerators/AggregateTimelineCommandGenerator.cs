@@ -85,6 +85,13 @@ namespace ManicTime.Client.Tracker.TimelineCommandGenerators
                     {
                         TimelineType = ChangeLogSchemas.Document.Type.Name,
                         Group = _documentGroupValueProvider.GetGroup(application.DocumentPath),
+                        Category = new TimelineGroup
+                        {
+                            TimelineType = ChangeLogSchemas.Document.Type.Name,
+                            Key = applicationDetails.Group.Key,
+                            Name = applicationDetails.Group.Name,
+                            Color = applicationDetails.Group.Color
+                        },
                         Title = application.Title,
                         Path = application.DocumentPath
                     }
