@@ -111,6 +111,20 @@ namespace ManicTimeTests
         }
 
         [Fact]
+        public async Task TrackingServiceWritesTheObservedApplicationOnItsFlushInterval()
+        {
+            using (var folder = new DataFolder("{ \"tracking.localStore.flushInterval\": 1 }"))
+            {
+                var service = folder.Container.Resolve<ITimelineService>();
+                await SynchronizationTests.WaitUntilAsync(() => service.GetAllLocalTimelinesAsync(None).Result.Length == 3
+                    && Changes(folder, ChangeLogSchemas.Application).Any(c => c.EntityType == EntityTypes.Activity));
+
+                var group = Changes(folder, ChangeLogSchemas.Application).First(c => c.EntityType == EntityTypes.Group);
+                Assert.Equal(Environment.ProcessPath.ToLowerInvariant(), group.NewValues.GetValue<string>("key"));
+            }
+        }
+
+        [Fact]
         public void FailedBatchIsCommittedOnTheNextFlushWithoutRepeatingCommittedTimelines()
         {
             using (var folder = new DataFolder())

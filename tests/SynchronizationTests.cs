@@ -59,7 +59,7 @@ namespace ManicTimeTests
             return client.GetChangesAsync(timelineKey, null, null, None).Result.Resource.Changes.Select(c => c.CreateChange()).ToArray();
         }
 
-        private static async Task WaitUntilAsync(Func<bool> condition)
+        internal static async Task WaitUntilAsync(Func<bool> condition)
         {
             for (var i = 0; i < 300 && !condition(); i++)
             {

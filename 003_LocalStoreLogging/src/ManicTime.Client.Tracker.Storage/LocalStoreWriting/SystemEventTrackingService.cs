@@ -84,8 +84,14 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                         return;
                     }
 
-                    await _localStoreTimelineWriter.FlushAsync(CancellationToken.None);
-                    _flushTimer.Start();
+                    try
+                    {
+                        await _localStoreTimelineWriter.FlushAsync(CancellationToken.None);
+                    }
+                    finally
+                    {
+                        _flushTimer.Start();
+                    }
                 }
             }
             catch (Exception ex)

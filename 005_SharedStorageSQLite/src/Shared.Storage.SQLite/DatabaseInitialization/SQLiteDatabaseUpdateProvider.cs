@@ -33,7 +33,7 @@ namespace Shared.Storage.SQLite.DatabaseInitialization
             _connectionString = connectionString;
 
             DatabasePath = provider.GetDatabasePath(_connectionString);
-            DatabaseKey = string.Format("sqlite:" + connectionString);
+            DatabaseKey = "sqlite:" + connectionString;
             DatabaseName = DatabasePath;
         }
 
