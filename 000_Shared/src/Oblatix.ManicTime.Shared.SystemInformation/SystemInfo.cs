@@ -1,4 +1,3 @@
-using System;
 using System.Reflection;
 using System.Runtime.InteropServices;
 
@@ -9,14 +8,11 @@ namespace Oblatix.ManicTime.Shared.SystemInformation
         public static readonly SystemInfo Current = new SystemInfo
         {
             OperatingSystem = RuntimeInformation.OSDescription,
-            ApplicationVersion = (Assembly.GetEntryAssembly() ?? typeof(SystemInfo).Assembly).GetName().Version?.ToString(),
-            MachineName = Environment.MachineName
+            ApplicationVersion = (Assembly.GetEntryAssembly() ?? typeof(SystemInfo).Assembly).GetName().Version?.ToString()
         };
 
         public string OperatingSystem { get; private set; }
 
         public string ApplicationVersion { get; private set; }
-
-        public string MachineName { get; private set; }
     }
 }

@@ -13,7 +13,7 @@ namespace Shared.Storage.Timelines.Diagnostics
         public SystemEnvironment(TimeSpan utcOffset)
         {
             _values["utcOffset"] = utcOffset.ToString();
-            ClockSettings = new ClockSettings(utcOffset);
+            ClockSettings = new ClockSettings();
         }
 
         public ClockSettings ClockSettings { get; }

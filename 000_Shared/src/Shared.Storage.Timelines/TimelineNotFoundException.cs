@@ -7,9 +7,6 @@ namespace Shared.Storage.Timelines
         public TimelineNotFoundException(string timelineKey)
             : base($"Timeline {timelineKey} not found.")
         {
-            TimelineKey = timelineKey;
         }
-
-        public string TimelineKey { get; }
     }
 }

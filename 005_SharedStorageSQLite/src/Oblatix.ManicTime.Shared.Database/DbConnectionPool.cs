@@ -12,7 +12,7 @@ namespace Oblatix.ManicTime.Shared.Database
         private readonly int _minSize;
         private readonly TimeSpan _idleTimeout;
         private readonly SemaphoreSlim _available;
-        private readonly Stack<(IDbConnection Connection, DateTime ReleasedAt)> _idle = new Stack<(IDbConnection, DateTime)>();
+        private readonly List<(IDbConnection Connection, DateTime ReleasedAt)> _idle = new List<(IDbConnection, DateTime)>();
         private bool _isDisposed;
 
         public DbConnectionPool(Func<IDbConnection> createConnection, int minSize, int maxSize, TimeSpan idleTimeout, string name)
@@ -39,7 +39,9 @@ namespace Oblatix.ManicTime.Shared.Database
                     }
                     if (_idle.Count > 0)
                     {
-                        return _idle.Pop().Connection;
+                        var idle = _idle[_idle.Count - 1].Connection;
+                        _idle.RemoveAt(_idle.Count - 1);
+                        return idle;
                     }
                 }
 
@@ -66,23 +68,11 @@ namespace Oblatix.ManicTime.Shared.Database
                 }
                 else
                 {
-                    _idle.Push((connection, now));
-                    var kept = new Stack<(IDbConnection Connection, DateTime ReleasedAt)>();
-                    while (_idle.Count > 0)
+                    _idle.Add((connection, now));
+                    while (_idle.Count > _minSize && now - _idle[0].ReleasedAt > _idleTimeout)
                     {
-                        var entry = _idle.Pop();
-                        if (kept.Count >= _minSize && now - entry.ReleasedAt > _idleTimeout)
-                        {
-                            expired.Add(entry.Connection);
-                        }
-                        else
-                        {
-                            kept.Push(entry);
-                        }
-                    }
-                    while (kept.Count > 0)
-                    {
-                        _idle.Push(kept.Pop());
+                        expired.Add(_idle[0].Connection);
+                        _idle.RemoveAt(0);
                     }
                 }
             }
@@ -95,10 +85,8 @@ namespace Oblatix.ManicTime.Shared.Database
             lock (_idle)
             {
                 _isDisposed = true;
-                while (_idle.Count > 0)
-                {
-                    _idle.Pop().Connection.Dispose();
-                }
+                _idle.ForEach(i => i.Connection.Dispose());
+                _idle.Clear();
             }
         }
     }

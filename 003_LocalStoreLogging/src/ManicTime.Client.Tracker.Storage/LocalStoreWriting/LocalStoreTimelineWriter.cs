@@ -182,7 +182,6 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                                             continue;
                                         }
 
-                                        batch.CommitingChangeGeneratorTimelineState = state;
                                         foreach (var change in state.Changes.Where(c => c.EntityType == EntityTypes.Activity && c.NewValues != null))
                                         {
                                             change.NewValues.Values["key"] = state.EntityKeyByEntityId[change.EntityId].ToString();
