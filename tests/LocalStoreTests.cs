@@ -222,6 +222,25 @@ namespace ManicTimeTests
                 Assert.Equal(activities[1].EntityId, activities[4].EntityId);
                 Assert.Equal(activities[0].EntityId, await service.GetEntityIdByEntityKeyAsync(service.GetAllLocalTimelinesAsync(None).Result.Single(t => t.Schema == ChangeLogSchemas.Application).TimelineKey,
                     EntityTypes.Activity, first.ActivityKey.ToString(), None));
+
+                var document = Create(Editor, 6);
+                document.TimelineDetails = document.TimelineDetails.Append(new ActivityTimelineDetails
+                {
+                    TimelineType = ChangeLogSchemas.Document.Type.Name, Title = Editor.Title, Path = Editor.DocumentPath,
+                    Group = new TimelineGroup { TimelineType = ChangeLogSchemas.Document.Type.Name, Key = Editor.DocumentPath, Name = Editor.Title }
+                }).ToArray();
+                await ExecuteAsync(document);
+                await ExecuteAsync(new DeleteActivity { DeletionUntilTime = Start.AddMinutes(8), Deletions = new[] { new[] { document.ActivityKey } } });
+                var documents = service.GetAllLocalTimelinesAsync(None).Result.Single(t => t.Schema == ChangeLogSchemas.Document);
+                var documentGroup = Changes(folder, ChangeLogSchemas.Document).Single(c => c.EntityType == EntityTypes.Group);
+                await service.AddChangesAsync(documents.TimelineKey, documents.GetLastChangeId(), new[] { new Change(documents.GetLastChangeId().Next(),
+                    ChangeType.Delete, EntityTypes.Group, documentGroup.EntityId, documentGroup.NewValues, null, DateTime.UtcNow) }, null, None);
+                await ExecuteAsync(new UpdateActivity { ActivityKey = document.ActivityKey, Start = Start.AddMinutes(6), End = Start.AddMinutes(9), Timestamp = DateTimeOffset.Now });
+
+                var redone = Changes(folder, ChangeLogSchemas.Document).TakeLast(3).ToArray();
+                Assert.Equal(new[] { (EntityTypes.Group, ChangeType.Create), (EntityTypes.Activity, ChangeType.Create), (EntityTypes.Activity, ChangeType.Update) },
+                    redone.Select(c => (c.EntityType, c.ChangeType)));
+                Assert.Equal((Editor.DocumentPath, Start.AddMinutes(9)), (redone[0].NewValues.GetValue<string>("key"), Interval(redone[2]).End));
             }
         }
 

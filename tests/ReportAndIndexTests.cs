@@ -62,6 +62,7 @@ namespace ManicTimeTests
                     Assert.Equal("Applications", transaction.Query(entities.GetTimelineSql(), r => r.GetString(2), P("ReportId", 1)).Single());
                     Assert.Equal(new[] { "Mail" }, transaction.Query(entities.GetGroupsSql(new[] { "G1" }), r => r.GetString(4), P("ReportId", 1), P("G1", 2)));
                     Assert.Equal(10L, transaction.Query(provider.GetCommonGroupIdsSql(new[] { "K1" }), r => r.GetInt64(0), P("ReportGroupType", 0), P("K1", "h1")).Single());
+                    Assert.Equal(new[] { "Word" }, transaction.Query(provider.GetGroupReportCommonGroupsSql(new[] { "h1", "h9" }, 0), r => r.GetString(5)));
                     Assert.Equal(600L, transaction.Query(provider.GetGroupTimesSql(byHour, 0, new[] { "H1" }), r => r.GetInt64(2), P("ReportId", 1), P("H1", hour)).Single());
 
                     var hours = new Dictionary<TableHourQueryKey, TableHourQuery[]>

@@ -86,7 +86,7 @@ namespace ManicTimeTests
                 var timelineKey = CreateTimeline(service, ChangeLogSchemas.Application,
                     id => Change.CreateNew(id, EntityTypes.Folder, 2, Values(("name", "Web sites"), ("key", "ManicTime/WebSites"))),
                     id => Change.CreateNew(id, EntityTypes.Group, 3, Values(("name", "Word"), ("key", "word"), ("color", "#2B579A"),
-                        ("icon16", new byte[] { 7 }), ("fileName", "Word\r\n.app"), ("company", "Microsoft"), ("fullPath", "/Applications/Word.app"))),
+                        ("icon16", new byte[] { 7 }), ("fileName", "Word\r\n.app"), ("company", "Microsoft"), ("description", "Word \U0001F4DD"), ("fullPath", "/Applications/Word.app"))),
                     id => Change.CreateNew(id, EntityTypes.Activity, 4, Values(("name", "Report"), ("groupId", 3), ("isActive", true), (interval.Key, interval.Value))),
                     id => new Change(id, ChangeType.Update, EntityTypes.Activity, 4, null,
                         Values(("name", "Final report"), ("groupId", 3), ("isActive", true), (longer.Key, longer.Value)), DateTime.UtcNow),
@@ -105,6 +105,7 @@ namespace ManicTimeTests
                 Assert.Equal(new byte[] { 7 }, group.Icon16);
                 Assert.Contains("<FileName>Word\n.app</FileName>", group.TextData);
                 Assert.Contains("<Company>Microsoft</Company>", group.TextData);
+                Assert.Contains("<Description>Word \U0001F4DD</Description>", group.TextData);
                 Assert.Equal(("2", "Web sites"), (updates.Folders.Single().FolderId, updates.Folders.Single().DisplayName));
                 Assert.True(updates.IsFinished);
 
@@ -132,12 +133,14 @@ namespace ManicTimeTests
                 var interval = ActivityTimeInterval.CreateValidOrNull(DateTimeOffset.Now, DateTimeOffset.Now).CreateFieldValue();
                 var timelineKey = CreateTimeline(service, ChangeLogSchemas.Tag,
                     id => Change.CreateNew(id, EntityTypes.GroupList, 2, Values(("key", "client, billable"), ("groupIds", new[] { 5, 6 }))),
+                    id => Change.CreateNew(id, EntityTypes.GroupList, 4, Values(("key", "unsorted"))),
                     id => Change.CreateNew(id, EntityTypes.Activity, 3, Values(("name", "Meeting"), ("groupListId", 2), ("notes", "weekly"),
                         ("labels", new[] { "billable" }), (interval.Key, interval.Value))));
 
                 var updates = folder.Container.Resolve<IActivityUpdateProvider>().GetActivityUpdatesAsync(timelineKey, null, None).Result;
 
-                Assert.Equal(new[] { "5", "6" }, updates.GroupLists.Single().GroupIds);
+                Assert.Equal(new[] { "5", "6" }, updates.GroupLists.Single(g => g.GroupListId == "2").GroupIds);
+                Assert.Empty(updates.GroupLists.Single(g => g.GroupListId == "4").GroupIds);
                 Assert.Equal("2", updates.Activities.Single().GroupListId);
                 Assert.Contains("<Notes>weekly</Notes>", updates.Activities.Single().TextData);
                 Assert.Contains("<string>billable</string>", updates.Activities.Single().TextData);

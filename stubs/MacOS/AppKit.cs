@@ -7,7 +7,7 @@ using SkiaSharp;
 
 namespace AppKit
 {
-    public class NSImage
+    public class NSImage : IDisposable
     {
         private readonly SKBitmap _bitmap;
 
@@ -20,6 +20,11 @@ namespace AppKit
         public NSData AsTiff()
         {
             return NSData.FromArray(_bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        }
+
+        public void Dispose()
+        {
+            _bitmap.Dispose();
         }
     }
 

@@ -33,7 +33,7 @@ namespace ManicTime.Client {
 
         public void Initialize(string timelineKey) {
             if (string.IsNullOrEmpty(timelineKey))
-                throw new ArgumentException("Invalid timeline key.", timelineKey);
+                throw new ArgumentException("Invalid timeline key.", nameof(timelineKey));
 
             if (TimelineKey != null)
                 throw new InvalidOperationException("Already initialized");

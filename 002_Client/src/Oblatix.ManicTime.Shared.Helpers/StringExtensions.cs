@@ -9,7 +9,9 @@ namespace Oblatix.ManicTime.Shared.Helpers
         {
             return value == null
                 ? null
-                : new string(value.Where(XmlConvert.IsXmlChar).ToArray()).Replace("\r\n", "\n").Replace('\r', '\n');
+                : new string(value.Where((c, i) => XmlConvert.IsXmlChar(c)
+                    || i + 1 < value.Length && XmlConvert.IsXmlSurrogatePair(value[i + 1], c)
+                    || i > 0 && XmlConvert.IsXmlSurrogatePair(c, value[i - 1])).ToArray()).Replace("\r\n", "\n").Replace('\r', '\n');
         }
 
         public static string ToPascalCase(this string value)

@@ -95,7 +95,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
             return eventTime <= DateTime.UtcNow;
         }
 
-        public int? GetGroupIdByEntityKey(Guid groupKey)
+        public int? GetGroupIdByEntityKey(string groupKey)
         {
             return _entityKeyByEntityId
                 .Where(e => Equals(e.Value, groupKey))
@@ -109,11 +109,11 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                 ((EntityChange)change).EntityKey);
         }
 
-        public void AddRedoDeleteGroupChange(RandomSequence deletedChangeId, RandomSequence changeId, int entityId, Guid groupKey,
+        public void AddRedoDeleteGroupChange(RandomSequence deletedChangeId, RandomSequence changeId, int entityId, string groupKey,
             int? localGroupId, ChangeType changeType)
         {
             AddChange(new Change(changeId, changeType, EntityTypes.Group, localGroupId ?? entityId, null,
-                EntityValues.CreateNonNullValues(new KeyValuePair<string, object>(_groupKeyFieldName, groupKey.ToString())), DateTime.UtcNow), groupKey);
+                EntityValues.CreateNonNullValues(new KeyValuePair<string, object>(_groupKeyFieldName, groupKey)), DateTime.UtcNow), groupKey);
         }
 
         public void AddRedoDeleteActivityChange(ITimelineService timelineService, string timelineKey, ChangeLogSchemaType schemaType,

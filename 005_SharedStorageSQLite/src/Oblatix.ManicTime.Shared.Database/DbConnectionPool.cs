@@ -46,7 +46,15 @@ namespace Oblatix.ManicTime.Shared.Database
                 }
 
                 var connection = _createConnection();
-                connection.Open();
+                try
+                {
+                    connection.Open();
+                }
+                catch
+                {
+                    connection.Dispose();
+                    throw;
+                }
                 return connection;
             }
             catch

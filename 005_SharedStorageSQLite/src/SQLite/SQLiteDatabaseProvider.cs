@@ -38,7 +38,15 @@ namespace Shared.Storage.SQLite
                     ct => Task.Run(() =>
                     {
                         var connection = _databaseProvider.CreateConnection(connectionString);
-                        connection.Open();
+                        try
+                        {
+                            connection.Open();
+                        }
+                        catch
+                        {
+                            connection.Dispose();
+                            throw;
+                        }
                         return connection;
                     }, ct),
                     c => c.Dispose());

@@ -68,8 +68,14 @@ namespace Shared.Storage.Databases
                 return;
             }
             _isDisposed = true;
-            Dispose(true);
-            DisposeConnection(_connection);
+            try
+            {
+                Dispose(true);
+            }
+            finally
+            {
+                DisposeConnection(_connection);
+            }
         }
 
         protected virtual void Dispose(bool disposing)

@@ -22,11 +22,17 @@ namespace Shared.Storage.Databases
 
         protected override void Dispose(bool disposing)
         {
-            if (!_isCommitted)
+            try
             {
-                _transaction.Rollback();
+                if (!_isCommitted)
+                {
+                    _transaction.Rollback();
+                }
             }
-            _transaction.Dispose();
+            finally
+            {
+                _transaction.Dispose();
+            }
         }
 
         protected override IDbCommand CreateCommand(string sql, DbQueryParameter[] parameters)

@@ -4,6 +4,7 @@ using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Services;
 using Timer = System.Timers.Timer;
 
@@ -49,6 +50,8 @@ namespace ManicTime.Client.Synchronization {
             try {
                 await _changer.CheckTimelinesAsync(_cancellationTokenSource.Token).ConfigureAwait(false);
             } catch (OperationCanceledException) {
+            } catch (Exception e) {
+                ApplicationLog.WriteError(e);
             } finally {
                 Interlocked.Decrement(ref _checkCount);
             }

@@ -214,7 +214,7 @@ namespace ManicTime.Client.ServerActivityUpdating
                 DisplayKey = values.GetValue<string>("key"),
                 Color = values.GetValueOrDefault<string>("color"),
                 GroupIds = values
-                    .GetValueOrDefault<IReadOnlyCollection<object>>("groupIds")
+                    .GetValueOrDefault<IReadOnlyCollection<object>>("groupIds", new object[0])
                     .Select(x => x.ToString())
                     .ToArray(),
                 TextData = CreateGroupTextData(schemaTypeName, values)

@@ -236,6 +236,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                     t =>
                     {
                         _localStoreLog.AddStopAsync();
+                        t.GetAwaiter().GetResult();
                     },
                     cancellationToken);
             }

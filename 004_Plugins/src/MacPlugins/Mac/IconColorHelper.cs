@@ -31,8 +31,8 @@ namespace ManicTimeTracker.Mac
             {
                 using (var pool = new NSAutoreleasePool())
                 {
-                    var nsImage = new NSImage(NSData.FromArray(iconData));
-
+                    using (var iconNsData = NSData.FromArray(iconData))
+                    using (var nsImage = new NSImage(iconNsData))
                     using (var data = nsImage.AsTiff())
                     {
                         using (var imageRep = NSBitmapImageRep.ImageRepFromData(data) as NSBitmapImageRep)

@@ -366,10 +366,11 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                         {
                             if (timelineState.TimelineType == "ManicTime/Documents" && oldChange.CategoryId == null)
                             {
-                                var oldGroupKey = (Guid)oldChange.EntityKey;
-                                var localGroupId = timelineState.GetGroupIdByEntityKey(oldGroupKey);
+                                var oldGroupId = oldChange.NewValues.GetValue<int>("groupId");
                                 var timelineChanges = await _timelineService.GetGroupsChangesFromTimelineWhereAsync(timelineKey, ChangeLogSchemas.Document.Type, ChangeLogSchemas.DeletionChangeIdAfter, new RandomSequence(long.MinValue, (newEndTime ?? DateTimeOffset.Now.AddHours(-1)).Ticks, 0), cancellationToken).ConfigureAwait(false);
-                                var changes = timelineChanges.EntityKeyAndChangePairs.Where(g => (Guid)g.EntityKey == oldGroupKey).ToArray();
+                                var changes = timelineChanges.EntityKeyAndChangePairs.Where(g => g.EntityId == oldGroupId).ToArray();
+                                var oldGroupKey = (string)changes.FirstOrDefault()?.EntityKey;
+                                var localGroupId = timelineState.GetGroupIdByEntityKey(oldGroupKey);
                                 var deleteChange = changes.FirstOrDefault(c => c.ChangeType == ChangeType.Delete);
                                 if (deleteChange != null)
                                 {

@@ -263,7 +263,7 @@ namespace Shared.Storage.SQLite.Reporting.GroupReport
             return $"select CommonId, ReportGroupType, KeyHash, GroupType, [Key], Name, Color, Icon16, Icon32 " +
                    $"from {TablePrefix}CommonGroup " +
                    $"where KeyHash in ({string.Join(", ", keyHashBatch.Select(h => $"'{h?.Replace("'", "''")}'"))}) " +
-                   $"and GroupType = {reportGroupType}";
+                   $"and ReportGroupType = {reportGroupType}";
         }
 
         public string GetTotalHoursSql(
