@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using System.Threading;
 using Autofac;
 using ManicTimeTracker.Mac;
+using Shared.Storage.SQLite;
+using Shared.Storage.SQLite.Timelines;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -27,6 +30,15 @@ namespace ManicTimeTests
         public string CorePath => System.IO.Path.Combine(Path, "ManicTimeCore.db");
 
         public string ReportsPath => System.IO.Path.Combine(Path, "ManicTimeReports.db");
+
+        public void ExecuteOnTimelineDatabase(string sql)
+        {
+            var database = Container.Resolve<SQLiteDatabaseProvider>().GetDatabase(Container.Resolve<SQLiteTimelineDatabaseProvider>().ConnectionString);
+            using (var connection = database.OpenConnectionAsync(CancellationToken.None).Result)
+            {
+                connection.ExecuteNonQuery(sql);
+            }
+        }
 
         public void Restart()
         {

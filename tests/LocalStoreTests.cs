@@ -18,7 +18,6 @@ using ManicTime.Client.Tracker.TimelineCommandGenerators.TimelineFactories;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.DeviceInformation;
 using Oblatix.ManicTime.Shared.Logging;
-using Shared.Storage.SQLite;
 using Shared.Storage.SQLite.Timelines;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
@@ -138,22 +137,14 @@ namespace ManicTimeTests
                 var service = folder.Container.Resolve<ITimelineService>();
                 var documents = service.GetAllLocalTimelinesAsync(None).Result.Single(t => t.Schema == ChangeLogSchemas.Document);
                 var provider = folder.Container.Resolve<SQLiteTimelineDatabaseProvider>();
-                var database = folder.Container.Resolve<SQLiteDatabaseProvider>().GetDatabase(provider.ConnectionString);
-                void Execute(string sql)
-                {
-                    using (var connection = database.OpenConnectionAsync(None).Result)
-                    {
-                        connection.ExecuteNonQuery(sql);
-                    }
-                }
                 var changeTable = provider.GetChangeLogChangeTableName(documents.PublicChangeLog.Key);
-                Execute($"create trigger Unavailable before insert on {changeTable} begin select raise(abort, 'unavailable'); end");
+                folder.ExecuteOnTimelineDatabase($"create trigger Unavailable before insert on {changeTable} begin select raise(abort, 'unavailable'); end");
 
                 tracker.Events.OnNext(new ApplicationEvent(Start.AddSeconds(5), Browser));
                 Assert.ThrowsAny<Exception>(() => writer.FlushAsync(None).Wait());
                 Assert.Equal(3, Changes(folder, ChangeLogSchemas.Application).Count(c => c.EntityType == EntityTypes.Activity));
 
-                Execute("drop trigger Unavailable");
+                folder.ExecuteOnTimelineDatabase("drop trigger Unavailable");
                 writer.FlushAsync(None).Wait();
                 writer.FlushAsync(None).Wait();
 

@@ -15,7 +15,6 @@ using ManicTime.Client.ServerCommunication.V3.Resources;
 using ManicTime.Client.Synchronization;
 using ManicTime.Storage;
 using ManicTimeServer;
-using Shared.Storage.SQLite;
 using Shared.Storage.SQLite.Timelines;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
@@ -174,19 +173,11 @@ namespace ManicTimeTests
                 var documents = CreateTimeline(service, ChangeLogSchemas.Document);
                 var settingsPath = Path.Combine(folder.Path, "settings.json");
                 var provider = folder.Container.Resolve<SQLiteTimelineDatabaseProvider>();
-                var database = folder.Container.Resolve<SQLiteDatabaseProvider>().GetDatabase(provider.ConnectionString);
-                void Execute(string sql)
-                {
-                    using (var connection = database.OpenConnectionAsync(None).Result)
-                    {
-                        connection.ExecuteNonQuery(sql);
-                    }
-                }
-                Execute($"create trigger Unavailable before delete on {provider.GetChangeLogChangeTableName(service.GetTimelineAsync(applications, None).Result.PublicChangeLog.Key)} begin select raise(abort, 'unavailable'); end");
+                folder.ExecuteOnTimelineDatabase($"create trigger Unavailable before delete on {provider.GetChangeLogChangeTableName(service.GetTimelineAsync(applications, None).Result.PublicChangeLog.Key)} begin select raise(abort, 'unavailable'); end");
                 File.WriteAllText(settingsPath, Settings("http://127.0.0.1:2/", "ManicTime/Applications"));
                 await Task.Delay(2000);
                 Assert.Null(service.GetTimelineAsync(applications, None).Result.PrivateChangeLog);
-                Execute("drop trigger Unavailable");
+                folder.ExecuteOnTimelineDatabase("drop trigger Unavailable");
 
                 File.WriteAllText(settingsPath, Settings("http://127.0.0.1:1/", "ManicTime/Applications"));
                 await WaitUntilAsync(() => service.GetTimelineAsync(applications, None).Result.PrivateChangeLog != null);
