@@ -96,7 +96,7 @@ namespace ManicTimeTests
                     }
                     Assert.Throws<ArgumentOutOfRangeException>(() => provider.GetDateSql("Hour", (GroupByTime)9, DayOfWeek.Monday, 0));
 
-                    transaction.ExecuteNonQuery(provider.ColllectCommonGroupGarbageSql());
+                    transaction.ExecuteNonQuery(provider.CollectCommonGroupGarbageSql());
                     Assert.Equal(new[] { 10L, 11L }, transaction.Query($"select CommonId from {provider.CommonGroupTable.Name} order by CommonId", r => r.GetInt64(0)));
                     transaction.ExecuteNonQuery(entities.CollectGroupGarbageSql(), P("ReportId", 1));
                     Assert.Equal(0L, transaction.ExecuteScalar($"select count(*) from {entities.GroupTable.Name}"));

@@ -58,11 +58,11 @@ namespace ManicTime.Client.ServerActivityUpdating
 
             var currentMaxChangeId = UpdateDataFormatter.Parse(updateData);
 
-            var change = await _timelineService
+            var timelineChanges = await _timelineService
                 .GetNewPublicChangesAsync(timelineKey, currentMaxChangeId, MaxChangeCount, cancellationToken)
                 .ConfigureAwait(false);
 
-            var changes = change.Changes;
+            var changes = timelineChanges.Changes;
             var isChangeCountEqualsMaxChangeCount = false;
             var maxChangeId = _changeIdFilter != null
                 ? _changeIdFilter.GetMaxChangeId(changes, timeline.Schema,

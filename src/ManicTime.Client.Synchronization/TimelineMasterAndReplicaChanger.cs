@@ -39,7 +39,7 @@ namespace ManicTime.Client.Synchronization {
                     // Don't lock rarely used timelines.
                     if (!shouldChangeToMaster && !shouldChangeToReplica) continue;
 
-                    using (var _2 = await _timelineLockService.LockTimelineForUpdateAsync(timeline.TimelineKey, TimeSpan.FromSeconds(3), cancellationToken).ConfigureAwait(false))
+                    using (var updateLock = await _timelineLockService.LockTimelineForUpdateAsync(timeline.TimelineKey, TimeSpan.FromSeconds(3), cancellationToken).ConfigureAwait(false))
                     using (var timelineLock = await _timelineLockService.LockTimelineAsync(timeline.TimelineKey, LockType.Exclusive, TimeSpan.FromSeconds(3), cancellationToken).ConfigureAwait(false)) {
                         // Reload timeline.
                         var reloadedTimeline = await _timelineService.GetTimelineAsync(timeline.TimelineKey, cancellationToken).ConfigureAwait(false);

@@ -31,7 +31,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 
         private readonly Dictionary<string, string> _timelineKeyByTimelineType = new Dictionary<string, string>();
 
-        private readonly Dictionary<string, int> FolderIdsByFolderKeys = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
+        private readonly Dictionary<string, int> _folderIdsByFolderKeys = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
         {
             { DocumentTypes.WebSite, 2 }, // Web site
             { DocumentTypes.File, 3 } // File
@@ -220,19 +220,19 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                     await CreateGroupIfNotExistsAsync(activityTimelineDetails.Labels, stateByTimelineType, cancellationToken).ConfigureAwait(false);
                     int? groupId = activityTimelineDetails.Group != null ? await GetGroupIdAsync(timelineState, activityTimelineDetails.Group.Key, cancellationToken).ConfigureAwait(false) : null;
                     int? categoryId = activityTimelineDetails.Category != null ? await GetGroupIdAsync(timelineState, activityTimelineDetails.Category.Key, cancellationToken).ConfigureAwait(false) : null;
-                    TimelineCommandGenerators.TimelineEventFactory.TimelineEventFactory timelineType;
+                    TimelineCommandGenerators.TimelineEventFactory.TimelineEventFactory eventFactory;
                     switch (timelineState.TimelineType)
                     {
                         case "ManicTime/Applications":
-                            timelineType = new TimelineCommandGenerators.TimelineEventFactory.Applications();
+                            eventFactory = new TimelineCommandGenerators.TimelineEventFactory.Applications();
                             break;
                         case "ManicTime/Documents":
-                            timelineType = new TimelineCommandGenerators.TimelineEventFactory.DocumentTracking();
+                            eventFactory = new TimelineCommandGenerators.TimelineEventFactory.DocumentTracking();
                             break;
                         default:
                             throw new InvalidOperationException($@"Unknown timeline type: ""{timelineState.TimelineType}""");
                     }
-                    var change = timelineType.Create(timelineState, createActivity.StartTime, createActivity.EndTime,
+                    var change = eventFactory.Create(timelineState, createActivity.StartTime, createActivity.EndTime,
                         activityTimelineDetails.Title,
                         groupId,
                         categoryId,
@@ -272,7 +272,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                         change = _changeFactory.CreateDocumentGroupChange(
                                 timelineState.UpdateLastChangeId(),
                                 timelineState.UpdateLastEntityId(),
-                                @group.Name, ColorHelper.ToRgbString(@group.Color), null, @group.Icon16, @group.Icon32, typeKey != null ? FolderIdsByFolderKeys.GetValueOrDefault(typeKey) : (int?)null, @group.Key, @group.GroupType, @group.FullPath
+                                @group.Name, ColorHelper.ToRgbString(@group.Color), null, @group.Icon16, @group.Icon32, typeKey != null ? _folderIdsByFolderKeys.GetValueOrDefault(typeKey) : (int?)null, @group.Key, @group.GroupType, @group.FullPath
                             );
                     }
                     else

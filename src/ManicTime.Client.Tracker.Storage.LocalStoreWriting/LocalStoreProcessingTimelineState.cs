@@ -136,8 +136,8 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 
         private int GetLastEntityId(Timeline timeline)
         {
-            var change = timeline.PrivateChangeLog?.EntityId;
-            return change != null ? change.Value : timeline.PublicChangeLog.EntityId;
+            var privateEntityId = timeline.PrivateChangeLog?.EntityId;
+            return privateEntityId != null ? privateEntityId.Value : timeline.PublicChangeLog.EntityId;
         }
 
         public RandomSequence UpdateLastChangeId()

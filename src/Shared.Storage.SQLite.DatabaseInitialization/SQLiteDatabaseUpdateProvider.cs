@@ -88,16 +88,16 @@ namespace Shared.Storage.SQLite.DatabaseInitialization
         public virtual void SwitchDatabaseWithTemporaryBackup(IDatabaseUpdaterProvider backup)
         {
             var backupProvider = ((SQLiteDatabaseUpdateProvider)backup);
-            var oldDatabasePath = backupProvider.DatabasePath;
+            var backupDatabasePath = backupProvider.DatabasePath;
                 
             var originalBackup = PathGenerator.GetNextFreeFilePath(
-                _tempFileHandler.GetFullPath(oldDatabasePath), ".Backup");
+                _tempFileHandler.GetFullPath(backupDatabasePath), ".Backup");
 
             File.Move(DatabasePath, originalBackup);
 
             try
             {
-                File.Move(oldDatabasePath, DatabasePath);
+                File.Move(backupDatabasePath, DatabasePath);
             }
             catch (Exception ex)
             {

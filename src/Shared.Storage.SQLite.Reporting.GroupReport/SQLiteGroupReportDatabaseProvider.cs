@@ -48,7 +48,7 @@ namespace Shared.Storage.SQLite.Reporting.GroupReport
                 $"where CommonId = @CommonId{queryIndex}";
         }
 
-        public string ColllectCommonGroupGarbageSql()
+        public string CollectCommonGroupGarbageSql()
         {
             return $"delete from {TablePrefix}CommonGroup where CommonId in " +
                    $"(select dg.CommonId from {TablePrefix}CommonGroup dg " +
