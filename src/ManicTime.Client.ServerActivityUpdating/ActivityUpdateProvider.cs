@@ -91,15 +91,15 @@ namespace ManicTime.Client.ServerActivityUpdating
             }
 
             var deleteChangeByEntityTypeAndId = changes
-                .Where(c => c.ChangeType == Shared.Storage.Timelines.ChangeLogs.ChangeType.Delete)
+                .Where(c => c.ChangeType == ChangeType.Delete)
                 .GroupBy(c => c.EntityType)
                 .ToDictionary(g => g.Key, g => g
                     .GroupBy(c => c.EntityId)
                     .ToDictionary(g1 => g1.Key, g1 => g1.Last()));
 
             var createOrUpdateChangeByEntityTypeAndId = changes
-                .Where(c => c.ChangeType == Shared.Storage.Timelines.ChangeLogs.ChangeType.Create ||
-                            c.ChangeType == Shared.Storage.Timelines.ChangeLogs.ChangeType.Update)
+                .Where(c => c.ChangeType == ChangeType.Create ||
+                            c.ChangeType == ChangeType.Update)
                 .Where(c =>
                     !deleteChangeByEntityTypeAndId.ContainsKey(c.EntityType) ||
                     !deleteChangeByEntityTypeAndId[c.EntityType].ContainsKey(c.EntityId))

@@ -32,9 +32,9 @@ namespace ManicTime.Client.ServerCommunication
                 ServerHttpClientV3Settings.SerializerSettings);
         }
 
-        public V3.ServerHttpClientV3 CreateHttpClientV3(ServerHttpClientSender sender, string serverUrl)
+        public ServerHttpClientV3 CreateHttpClientV3(ServerHttpClientSender sender, string serverUrl)
         {
-            return new V3.ServerHttpClientV3(
+            return new ServerHttpClientV3(
                 sender,
                 serverUrl,
                 _urlCache);

@@ -4,7 +4,10 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using ManicTime.Client.ServerCommunication;
+using ManicTime.Client.ServerCommunication.V3;
+using ManicTime.Client.ServerCommunication.V3.Resources;
 using ManicTime.Storage;
+using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
 
 namespace ManicTime.Client.Synchronization
@@ -45,15 +48,15 @@ namespace ManicTime.Client.Synchronization
         {
             var serverHttpClient = CreateClient();
 
-            ServerHttpResponse<ServerCommunication.V3.Resources.V3TimelineResource> response = await serverHttpClient.PublishTimeline(
+            ServerHttpResponse<V3TimelineResource> response = await serverHttpClient.PublishTimeline(
                 TimelineKey,
                 name,
-                ServerCommunication.V3.Resources.V3TimelineSchemaResource.Create(schemaType),
+                V3TimelineSchemaResource.Create(schemaType),
                 republish,
                 cancellationToken)
-                                                                                                                      .ConfigureAwait(false);
+                .ConfigureAwait(false);
             response.EnsureSuccessCode();
-            ServerCommunication.V3.Resources.V3TimelineResource result = response.EnsureHasContent();
+            V3TimelineResource result = response.EnsureHasContent();
 
             return CreateTimelineSynchronizationState(result);
         }
@@ -62,16 +65,16 @@ namespace ManicTime.Client.Synchronization
         {
             var serverHttpClient = CreateClient();
 
-            ServerHttpResponse<ServerCommunication.V3.Resources.V3TimelineResource> response = await serverHttpClient.GetTimelineAsync(
+            ServerHttpResponse<V3TimelineResource> response = await serverHttpClient.GetTimelineAsync(
                 TimelineKey,
                 cancellationToken)
-                                                                                                                      .ConfigureAwait(false);
+                .ConfigureAwait(false);
             response.EnsureSuccessCode();
             if (response.Resource == null)
             {
                 throw new RemoteTimelineNotFoundException(TimelineKey);
             }
-            ServerCommunication.V3.Resources.V3TimelineResource result = response.EnsureHasContent();
+            V3TimelineResource result = response.EnsureHasContent();
 
             return CreateTimelineSynchronizationState(result);
         }
@@ -80,35 +83,35 @@ namespace ManicTime.Client.Synchronization
         {
             var serverHttpClient = CreateClient();
 
-            ServerHttpResponse<ServerCommunication.V3.Resources.V3TimelineResource> response = await serverHttpClient.GetChangesAsync(
+            ServerHttpResponse<V3TimelineResource> response = await serverHttpClient.GetChangesAsync(
                 TimelineKey,
                 afterChangeId != null ? afterChangeId.ToString() : null,
                 maxChangeCount,
                 cancellationToken)
-                                                                                                                      .ConfigureAwait(false);
+                .ConfigureAwait(false);
             response.EnsureSuccessCode();
-            ServerCommunication.V3.Resources.V3TimelineResource result = response.EnsureHasContent();
+            V3TimelineResource result = response.EnsureHasContent();
 
             return new TimelineSynchroniationChanges(
                 CreateTimelineSynchronizationState(result),
-                result.Changes.Select((c) => c.CreateChange()).ToArray());
+                result.Changes.Select(c => c.CreateChange()).ToArray());
         }
 
-        public async Task<TimelineSynchronizationState> AddPublicChangesAsync(ChangeLogSchemaType schemaType, RandomSequence expectedLastChangeId, Shared.Storage.Timelines.ChangeLogs.Change[] changes, string publicChangeLogLockKey, CancellationToken cancellationToken)
+        public async Task<TimelineSynchronizationState> AddPublicChangesAsync(ChangeLogSchemaType schemaType, RandomSequence expectedLastChangeId, Change[] changes, string publicChangeLogLockKey, CancellationToken cancellationToken)
         {
             var serverHttpClient = CreateClient();
             
-            var changesRequest = new ServerCommunication.V3.Resources.V3ChangesPostRequestResource
+            var changesRequest = new V3ChangesPostRequestResource
             {
-                Schema = ServerCommunication.V3.Resources.V3TimelineSchemaResource.Create(schemaType),
+                Schema = V3TimelineSchemaResource.Create(schemaType),
                 ExpectedLastChangeId = expectedLastChangeId != null ? expectedLastChangeId.ToString() : null,
-                Changes = changes.Select(ServerCommunication.V3.Resources.V3ChangeResource.Create).ToArray()
+                Changes = changes.Select(V3ChangeResource.Create).ToArray()
             };
 
-            ServerHttpResponse<ServerCommunication.V3.Resources.V3TimelineResource> response = await serverHttpClient.SendChangesAsync(TimelineKey, changesRequest, cancellationToken).ConfigureAwait(false);
+            ServerHttpResponse<V3TimelineResource> response = await serverHttpClient.SendChangesAsync(TimelineKey, changesRequest, cancellationToken).ConfigureAwait(false);
             response.EnsureSuccessCode();
 
-            ServerCommunication.V3.Resources.V3TimelineResource result = response.EnsureHasContent();
+            V3TimelineResource result = response.EnsureHasContent();
 
             return new TimelineSynchronizationState(
                 result.Name,
@@ -124,7 +127,7 @@ namespace ManicTime.Client.Synchronization
             throw new NotSupportedException();
         }
 
-        private ServerCommunication.V3.ServerHttpClientV3 CreateClient()
+        private ServerHttpClientV3 CreateClient()
         {
             return _serverHttpClientFactory.CreateHttpClientV3(_serverHttpClientFactory.CreateHttpClientSender(_credentials, null), _serverUrl);
         }
@@ -137,7 +140,7 @@ namespace ManicTime.Client.Synchronization
             }
         }
 
-        private static TimelineSynchronizationState CreateTimelineSynchronizationState(ServerCommunication.V3.Resources.V3TimelineResource timeline)
+        private static TimelineSynchronizationState CreateTimelineSynchronizationState(V3TimelineResource timeline)
         {
             return new TimelineSynchronizationState(timeline.Name, timeline.Schema.CreateSchemaType(), RandomSequence.Parse(timeline.LastChangeId), false, RandomSequence.Parse(timeline.LastGarbageCollectedChangeId), true);
         }

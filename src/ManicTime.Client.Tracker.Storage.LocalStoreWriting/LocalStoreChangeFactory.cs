@@ -81,14 +81,12 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
             if (timeInterval == null)
                 throw new InvalidOperationException(string.Format("Invalid time interval: {0} - {1}", startTime, endTime));
 
-            var change = Change.CreateNew(changeId, EntityTypes.Activity, activityId, EntityValues.CreateNonNullValues(
+            return Change.CreateNew(changeId, EntityTypes.Activity, activityId, EntityValues.CreateNonNullValues(
                 new KeyValuePair<string, object>("relatedActivityId", relatedActivityId),
                 new KeyValuePair<string, object>("name", name),
                 new KeyValuePair<string, object>("groupId", groupId),
                 new KeyValuePair<string, object>("isActive", isActive),
                 timeInterval.CreateFieldValue()));
-
-            return change;
         }
 
         public ActivityGroupChange CreateActivityTimeChange(RandomSequence changeId, DateTimeOffset? startTime, string timelineType,

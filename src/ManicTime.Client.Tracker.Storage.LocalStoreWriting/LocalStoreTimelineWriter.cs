@@ -43,7 +43,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
     public class LocalStoreTimelineWriter
     {
         private readonly IEventTracker _eventTracker;
-        private readonly Shared.Storage.Timelines.ITimelineService _timelineService;
+        private readonly ITimelineService _timelineService;
         private readonly AggregateTimelineCommandGenerator _commandGenerator;
         private readonly LocalStoreChangeGenerator _changeGenerator;
         private readonly IGlobalAppSettingsSnapshot _appSettingsSnapshot;
@@ -56,7 +56,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 
         public LocalStoreTimelineWriter(
             IEventTracker eventTracker,
-            Shared.Storage.Timelines.ITimelineService timelineService,
+            ITimelineService timelineService,
             AggregateTimelineCommandGenerator commandGenerator,
             LocalStoreChangeGenerator changeGenerator,
             IGlobalAppSettingsSnapshot appSettingsSnapshot,

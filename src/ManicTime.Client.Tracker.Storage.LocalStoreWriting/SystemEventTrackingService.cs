@@ -31,7 +31,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                 appSettingsSnapshot.Get<int?>("tracking.localStore.flushInterval") ?? 60;
             if (flushIntervalSeconds > 0)
             {
-                var flushIntervalTimeSpan = TimeSpan.FromSeconds(Convert.ToInt32(flushIntervalSeconds));
+                var flushIntervalTimeSpan = TimeSpan.FromSeconds(flushIntervalSeconds);
                 _flushTimer = new Timer(flushIntervalTimeSpan.TotalMilliseconds) { AutoReset = false };
                 _flushTimer.Elapsed += FlushTimer_Elapsed;
             }

@@ -102,7 +102,7 @@ namespace ManicTime.Client
             }
         }
 
-        private bool IsGarbageCollectedChangeIdValid(ManicTime.Storage.RandomSequence targetLastChangeId, ManicTime.Storage.RandomSequence sourceLastLocalGarbageCollectedChangeId)
+        private bool IsGarbageCollectedChangeIdValid(RandomSequence targetLastChangeId, RandomSequence sourceLastLocalGarbageCollectedChangeId)
         {
             return targetLastChangeId == null
                    || sourceLastLocalGarbageCollectedChangeId == null

@@ -87,7 +87,7 @@ namespace Shared.Storage.SQLite.DatabaseInitialization
 
         public virtual void SwitchDatabaseWithTemporaryBackup(IDatabaseUpdaterProvider backup)
         {
-            var backupProvider = ((SQLiteDatabaseUpdateProvider)backup);
+            var backupProvider = (SQLiteDatabaseUpdateProvider)backup;
             var backupDatabasePath = backupProvider.DatabasePath;
                 
             var originalBackup = PathGenerator.GetNextFreeFilePath(

@@ -25,15 +25,14 @@ namespace Shared.Storage.SQLite.Reporting.ActivityReport
 
         public string UpdateActivitySql()
         {
-            return string.Format($"update {TablePrefix}Activity set Name = @Name, GroupId = @GroupId, " +
+            return $"update {TablePrefix}Activity set Name = @Name, GroupId = @GroupId, " +
                                  "GroupListId = @GroupListId, IsActive = @IsActive, StartLocalTime = @StartLocalTime, StartUtcTime = @StartUtcTime, EndLocalTime = @EndLocalTime, EndUtcTime = @EndUtcTime, Notes = @Notes, RelatedActivityId = @RelatedActivityId, CurrentChangeSequence = @CurrentChangeSequence," +
-                                 "CurrentChangeRandomValue = @CurrentChangeRandomValue, Other = @Other where ReportId = @ReportId and ActivityId = @ActivityId");
+                                 "CurrentChangeRandomValue = @CurrentChangeRandomValue, Other = @Other where ReportId = @ReportId and ActivityId = @ActivityId";
         }
 
         public string DeleteActivitySql()
         {
-            return string.Format(
-                $"delete from {TablePrefix}Activity where ReportId = @ReportId and ActivityId = @ActivityId");
+            return $"delete from {TablePrefix}Activity where ReportId = @ReportId and ActivityId = @ActivityId";
         }
 
         public string CollectActivityGarbageSql()
